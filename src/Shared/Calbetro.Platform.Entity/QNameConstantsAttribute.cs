@@ -1,0 +1,9 @@
+using System;
+
+namespace Calbetro.Platform.Entity
+{
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    internal class QNameConstantsAttribute : Attribute
+    {
+    }
+}
