@@ -1,5 +1,5 @@
 using Calbetro.Logics;
-using Calbetro.Logics.NTriples.N3;
+using static Calbetro.Logics.NTriples.N3;
 
 namespace Calbetro.Platform.Entity
 {

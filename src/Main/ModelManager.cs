@@ -9,13 +9,10 @@ using Calbetro.Logics.Ontology.Serializer;
 using Calbetro.Logics.Raw;
 using Calbetro.Logics.Storage.Core;
 using Calbetro.Logics.Ontology;
-using Calbetro.Logics.Tables;
 using Calbetro.Logics.Think;
-using Calbetro.Platform.Storage.Ontology;
 using Model = Calbetro.Logics.Model;
 using Literals = Calbetro.Logics.Literals;
 using ComplexLiteralManager = Calbetro.Logics.ComplexLiteralManager;
-using InstanceEditor = Calbetro.Logics.Storage.Core.InstanceEditor;
 using ModelExtension = Calbetro.Logics.ModelExtension;
 using QNameExtensions = Calbetro.Logics.QNameExtensions;
 using ThinkExtensions = Calbetro.Logics.Think.ThinkExtensions;
@@ -33,8 +30,8 @@ namespace Calbetro.Platform.Entity
 			Calbetro.Logics.N3.Initializer.Initialize();
 			Calbetro.Logics.Think.Initializer.Initialize();
 			Calbetro.Logics.Storage.Core.ModelManager.Initialize();
-			Calbetro.Logics.Tables.N3Builtins.Register();
-			Calbetro.Logics.Tables.N3SchemaBuiltins.Register();
+			N3Builtins.Register();
+			N3SchemaBuiltins.Register();
 
 			ModelConjunctionRoot = Calbetro.Logics.Names.Root.CreateName("conjunctionModel");
 		}

@@ -1,6 +1,5 @@
 namespace Calbetro.Platform.Entity {
 	using Logics;
-	using Logics.CompilerExt;
 	using System;
 	using System.Collections;
 	using System.Collections.Generic;
@@ -32,7 +31,7 @@ namespace Calbetro.Platform.Entity {
 		private N3Expression expression;
 		private N3Connection n3Connection;
 		private N3ParameterCollection parameters;
-		private Think.ContextableQuery selectQuery;
+		private Logics.Think.ContextableQuery selectQuery;
 		#endregion
 		#region Constructors
 		/// <summary>
@@ -80,7 +79,7 @@ namespace Calbetro.Platform.Entity {
 
 		public HashSet<string> ReferenceParameters { get; set; }
 
-		public Think.ContextableQuery Query {
+		public Logics.Think.ContextableQuery Query {
 			get {
 				return this.selectQuery ??
 				       (this.selectQuery =
@@ -181,7 +180,7 @@ namespace Calbetro.Platform.Entity {
 			return this.Clone(this.Expression);
 		}
 
-		protected static Think.ContextableQuery CreateQuery(
+		protected static Logics.Think.ContextableQuery CreateQuery(
 			IEnumerable<N3Parameter> parameters,
 			IEnumerable<Statement> body,
 			QName outputVar) {
@@ -192,7 +191,7 @@ namespace Calbetro.Platform.Entity {
 				ComplexLiteralManager.CreateLiteral(
 						parameters.Select(
 							p =>
-							Names.Internal.Variable.CreateName(p.ParameterName)));
+							Logics.Names.Internal.Variable.CreateName(p.ParameterName)));
 
 			var parameterNames =
 				parameters.Select(p => p.ParameterName)

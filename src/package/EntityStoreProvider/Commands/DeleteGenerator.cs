@@ -2,9 +2,8 @@ using System;
 using System.Data.Common.CommandTrees;
 using Calbetro.Logics;
 using Calbetro.Logics.N3;
-using Calbetro.Logics.NTriples.N3;
+using static Calbetro.Logics.NTriples.N3;
 using Calbetro.Logics.Ontology;
-using Calbetro.Storage.Common;
 
 namespace Calbetro.Platform.Entity
 {

@@ -4,9 +4,8 @@ using System.Data.Common.CommandTrees;
 using System.Linq;
 using Calbetro.Logics;
 using Calbetro.Logics.N3;
-using Calbetro.Logics.NTriples.N3;
+using static Calbetro.Logics.NTriples.N3;
 using Calbetro.Logics.Ontology;
-using Calbetro.Storage.Common;
 using QNames = Calbetro.Logics.Names.Internal;
 
 namespace Calbetro.Platform.Entity

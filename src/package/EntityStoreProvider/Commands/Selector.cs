@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Calbetro.Logics;
-using Calbetro.Storage.Common;
 
 namespace Calbetro.Platform.Entity
 {

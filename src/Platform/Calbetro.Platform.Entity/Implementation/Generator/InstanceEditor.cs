@@ -3,10 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using Calbetro.Common;
 using Calbetro.Logics;
-using Calbetro.Logics.Debug;
 using Calbetro.Logics.NTriples;
 using Calbetro.Logics.Raw;
 using Calbetro.Logics.Think;
+using Model = Calbetro.Logics.Model;
 
 namespace Calbetro.Platform.Entity
 {

@@ -43,7 +43,7 @@ namespace Calbetro.Platform.Entity
 
             var modifyVariable = Logics.Names.Internal.Variable.CreateName(targetDbBinding.VariableName);
 
-            var g = new SelectGenerator();
+            var g = new SelectGenerator(null);
             g.SetMetadataWorkspace(metadataWorkspace);
 
             var typeCondition = g.Bind(g.Visit(scan), modifyVariable);
@@ -78,7 +78,7 @@ namespace Calbetro.Platform.Entity
             var outputParameters = new List<ParameterDescription>();
             QName outputParameter = null;
 
-            var g = new SelectGenerator();
+            var g = new SelectGenerator(null);
             g.SetMetadataWorkspace(tree);
 
             var newEntityExpression = (DbNewInstanceExpression) returning;
@@ -119,7 +119,7 @@ namespace Calbetro.Platform.Entity
 
         protected QName GetCalbetroValue(DbExpression expression, DbExpression target)
         {
-            var g = new SelectGenerator();
+            var g = new SelectGenerator(null);
             g.SetMetadataWorkspace(metadataWorkspace);
 
             var propExpr = target as DbPropertyExpression;

@@ -580,7 +580,7 @@ namespace Calbetro.Platform.Entity
         public static IEnumerable<QName> GetTablesHierarchy(Matcher model, QName table)
         {
             HashSet<QName> classes = new HashSet<QName>(model.GetFacts(table, Names.Common.ParentClass));
-            classes.Remove(Serializer.Names.Serializable);
+            classes.Remove(Logics.Ontology.Serializer.Names.Serializable);
             
 
             if (classes.Count == 1)

@@ -4,9 +4,8 @@ using System.Data.Common.CommandTrees;
 using System.Data.Metadata.Edm;
 using System.Linq;
 using Calbetro.Logics;
-using Calbetro.Logics.Debug;
+using Tuple = System.Tuple;
 using Calbetro.Logics.NTriples;
-using Calbetro.Logics.Ontology.Schema.CodeGen;
 
 namespace Calbetro.Platform.Entity
 {

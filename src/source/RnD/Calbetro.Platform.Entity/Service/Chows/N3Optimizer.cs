@@ -119,7 +119,7 @@ namespace Calbetro.Platform.Entity
                 {
                     var statement = sourceStatements[i];
                     var refs = VariablesReferencedVisitor.GetVars(statement);
-                    if (!statement.Predicate.Equals(Names.N3.Lambda.Bind) &&
+                    if (!statement.Predicate.Equals(Logics.Names.N3.Lambda.Bind) &&
                         refs.Intersect(varsSet).Any())
                         varsSet.UnionWith(refs);
                 }
@@ -127,7 +127,7 @@ namespace Calbetro.Platform.Entity
                 {
                     var statement = sourceStatements[i];
                     var refs = VariablesReferencedVisitor.GetVars(statement);
-                    if (!statement.Predicate.Equals(Names.N3.Lambda.Bind) &&
+                    if (!statement.Predicate.Equals(Logics.Names.N3.Lambda.Bind) &&
                         refs.Intersect(varsSet).Any())
                         dependencies.Add(statement);
                 }
@@ -168,7 +168,7 @@ namespace Calbetro.Platform.Entity
             for (int i = 0; i < sourceStatements.Count - 1; i++)
             {
                 var statement = sourceStatements[i];
-                if (statement.Predicate.Equals(Names.Common.A) ||
+                if (statement.Predicate.Equals(Logics.Names.Common.A) ||
                     statement.Predicate.Equals(N3Builtins.ReadPermittedPredicate))
                 {
                     if (statement.Subject.IsVariable() && !vars.Contains(statement.Subject))
@@ -213,7 +213,7 @@ namespace Calbetro.Platform.Entity
             for (int i = 0; i < sourceStatements.Count; i++)
             {
                 var statement = sourceStatements[i];
-                if (!statement.Predicate.Equals(Names.N3.Assert.Iff) || !statement.Subject.IsFormula())
+                if (!statement.Predicate.Equals(Logics.Names.N3.Assert.Iff) || !statement.Subject.IsFormula())
                 {
                     bound.UnionWith(VariablesReferencedVisitor.GetVars(statement));
                     continue;
@@ -244,14 +244,14 @@ namespace Calbetro.Platform.Entity
                         sourceStatements.Insert(i+1, branchStatement);
                         i++;
                     }
-                    else if (condition.Predicate.Equals(Names.N3.Assert.False) && condition.Object.Equals(Literals.True))
+                    else if (condition.Predicate.Equals(Logics.Names.N3.Assert.False) && condition.Object.Equals(Literals.True))
                     {
-                        sourceStatements[i] = new Statement(condition.Subject, Names.N3.Assert.Iff, ComplexLiteralManager.CreateLiteral(ComplexLiteralManager.CreateLiteral(skipBranches), ComplexLiteralManager.CreateLiteral(branches)));
+                        sourceStatements[i] = new Statement(condition.Subject, Logics.Names.N3.Assert.Iff, ComplexLiteralManager.CreateLiteral(ComplexLiteralManager.CreateLiteral(skipBranches), ComplexLiteralManager.CreateLiteral(branches)));
                     }
                     else if (condition.Subject.IsVariable() && !bound.Contains(condition.Subject))
                     {
                         skipBranches.Add(new Statement(Literals.Null, N3.EqualTo, condition.Subject));
-                        sourceStatements[i] = new Statement(statement.Subject, Names.N3.Assert.Iff, ComplexLiteralManager.CreateLiteral(ComplexLiteralManager.CreateLiteral(branches), ComplexLiteralManager.CreateLiteral(skipBranches)));
+                        sourceStatements[i] = new Statement(statement.Subject, Logics.Names.N3.Assert.Iff, ComplexLiteralManager.CreateLiteral(ComplexLiteralManager.CreateLiteral(branches), ComplexLiteralManager.CreateLiteral(skipBranches)));
                     }
                     else if (skipBranchStatement.Predicate.Equals(N3.EqualTo) && !skipBranchStatement.Subject.IsVariable())
                     {
@@ -286,7 +286,7 @@ namespace Calbetro.Platform.Entity
                 {
                     return new List<Statement>();
                 }
-                if (statement.Predicate.Equals(Names.N3.Assert.Sequence) && !((Formula) statement.Subject.AsList().First()).Any())
+                if (statement.Predicate.Equals(Logics.Names.N3.Assert.Sequence) && !((Formula) statement.Subject.AsList().First()).Any())
                 {
                     return new List<Statement>();
                 }
@@ -296,7 +296,7 @@ namespace Calbetro.Platform.Entity
                     {
                         return new List<Statement>(new[]
                         {
-                            new Statement(Names.N3.Assert.True, N3.EqualTo, Names.N3.Assert.False)
+                            new Statement(Logics.Names.N3.Assert.True, N3.EqualTo, Logics.Names.N3.Assert.False)
                         });
                     }
                     else
@@ -305,17 +305,17 @@ namespace Calbetro.Platform.Entity
                         i--;
                     }
                 }
-                if (statement.Predicate.Equals(Names.N3.Lambda.Bind) && statement.Object.IsLiteral() &&
+                if (statement.Predicate.Equals(Logics.Names.N3.Lambda.Bind) && statement.Object.IsLiteral() &&
                     !statement.Object.IsList())
                 {
                     sourceStatements.RemoveAt(i);
                     i--;
                 }
 
-                if (statement.Predicate.Equals(Names.N3.Assert.False))
+                if (statement.Predicate.Equals(Logics.Names.N3.Assert.False))
                 {
                     var subject = (Formula)statement.Subject;
-                    if(subject.Count()==1 && subject.First().Predicate.Equals(Names.N3.Assert.False))
+                    if(subject.Count()==1 && subject.First().Predicate.Equals(Logics.Names.N3.Assert.False))
                     {
                         var children = ((Formula)subject.First().Subject).ToList();
                         sourceStatements.RemoveAt(i);
@@ -331,7 +331,7 @@ namespace Calbetro.Platform.Entity
             for (int i = 0; i < sourceStatements.Count; i++)
             {
                 var statement = sourceStatements[i];
-                if (statement.Predicate.Equals(Names.N3.Assert.Union))
+                if (statement.Predicate.Equals(Logics.Names.N3.Assert.Union))
                 {
                     var args = statement.Subject.AsList();
                     if (args.Length == 2)
@@ -427,7 +427,7 @@ namespace Calbetro.Platform.Entity
 
         protected override Statement VisitStatement(Statement s)
         {
-            if (s.Predicate.Equals(Names.N3.Assert.Iff))
+            if (s.Predicate.Equals(Logics.Names.N3.Assert.Iff))
             {
                 var context = contextVars.Peek();
                 QName @subject = null, @object = null;
@@ -448,7 +448,7 @@ namespace Calbetro.Platform.Entity
 
                 return new Statement(subject, s.Predicate, @object);
             }
-            if (s.Predicate.Equals(Names.N3.Assert.Union))
+            if (s.Predicate.Equals(Logics.Names.N3.Assert.Union))
             {
                 var formulae = s.Subject.AsList();
                 var setBindings = new HashSet<QName>(VariablesReferencedVisitor.GetVars(formulae[0]));
@@ -461,7 +461,7 @@ namespace Calbetro.Platform.Entity
                 return new Statement(subject, s.Predicate, s.Object);
             }
 
-            if (s.Predicate.Equals(Names.N3.Assert.False))
+            if (s.Predicate.Equals(Logics.Names.N3.Assert.False))
             {
                 var prev = this.subContext;
                 subContext = true;
@@ -475,9 +475,9 @@ namespace Calbetro.Platform.Entity
 
         static bool IsBuiltIn(QName predicate)
         {
-            return (predicate.Parent.Equals(Names.N3.Assert.Ns) || predicate.Parent.Equals(N3.Math.Ns) ||
+            return (predicate.Parent.Equals(Logics.Names.N3.Assert.Ns) || predicate.Parent.Equals(N3.Math.Ns) ||
                     predicate.Parent.Equals(N3.Math.Ns) || predicate.Parent.Equals(N3Builtins.Root) ||
-                    predicate.Equals(Names.N3.Lambda.Bind) || predicate.Equals(N3.NotEqualTo));
+                    predicate.Equals(Logics.Names.N3.Lambda.Bind) || predicate.Equals(N3.NotEqualTo));
         }
 
         static bool HasNoResult(Formula f)

@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.Common;
+using System.Linq;
+using Calbetro.Logics;
+
+namespace Calbetro.Platform.Entity
+{
+	/// <summary>
+	/// A connection to the model that the databases of its connection string make up
+	/// </summary>
+	public class N3Connection : DbConnection
+	{
+		private string connectionString = string.Empty;
+		private ConnectionState state = ConnectionState.Closed;
+
+		public N3Connection()
+		{
+			ContextStatements = new List<Statement>();
+		}
+
+		public N3Connection(string connectionString)
+			: this()
+		{
+			ConnectionString = connectionString;
+		}
+
+		/// <summary>The model that commands read and change; a transaction puts its own model here</summary>
+		public Model Model { get; set; }
+
+		public QName ModelName { get; private set; }
+
+		/// <summary>Statements that queries see beside the model, such as the security context</summary>
+		public List<Statement> ContextStatements { get; private set; }
+
+		public override string ConnectionString
+		{
+			get { return connectionString; }
+			set { connectionString = value ?? string.Empty; }
+		}
+
+		public override string Database => new ConnectionStringBuilder(connectionString).Databases;
+
+		public override string DataSource => Database;
+
+		public override string ServerVersion => "1.0";
+
+		public override ConnectionState State => state;
+
+		protected override DbProviderFactory DbProviderFactory => ProviderFactory.Instance;
+
+		public override void Open()
+		{
+			if (state == ConnectionState.Open)
+				return;
+			var builder = new ConnectionStringBuilder(connectionString);
+			var databases = builder.DatabasesArray;
+			if (databases.Length == 0)
+				throw new InvalidOperationException("The connection string names no database");
+			var modelManager = DataServer.Instance.ModelManager;
+			if (builder.InitDir != null)
+				modelManager.DbModelInitFileDir = builder.InitDir;
+			Model = modelManager.LoadModel(builder.Databases, databases, true).Model;
+			ModelName = Model.Name;
+			state = ConnectionState.Open;
+			if (System.Transactions.Transaction.Current != null)
+				EnlistTransaction(System.Transactions.Transaction.Current);
+		}
+
+		public override void Close()
+		{
+			Model = null;
+			state = ConnectionState.Closed;
+		}
+
+		public override void ChangeDatabase(string databaseName)
+		{
+			throw new NotSupportedException();
+		}
+
+		public override void EnlistTransaction(System.Transactions.Transaction transaction)
+		{
+			if (transaction != null)
+				N3TransactionManager.EnlistTransaction(this, transaction);
+		}
+
+		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)
+		{
+			return new N3SimpleTransaction(this);
+		}
+
+		protected override DbCommand CreateDbCommand()
+		{
+			return new N3Command { Connection = this };
+		}
+	}
+
+	/// <summary>
+	/// Reads a connection string: Database holds the databases of the model, separated by '|'
+	/// </summary>
+	public class ConnectionStringBuilder : DbConnectionStringBuilder
+	{
+		public ConnectionStringBuilder(string connectionString)
+		{
+			ConnectionString = connectionString;
+		}
+
+		public string Databases => TryGetValue("Database", out var value) ? (string)value : string.Empty;
+
+		public string[] DatabasesArray => Databases.Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries).Select(d => d.Trim()).ToArray();
+
+		/// <summary>The folder with the .n3 files that new persistent databases start from</summary>
+		public string InitDir => TryGetValue("InitDir", out var value) ? (string)value : null;
+	}
+}
