@@ -13,6 +13,13 @@ namespace Calbetro.Example
 		public int? Age { get; set; }
 		public DateTime? Born { get; set; }
 		public string City { get; set; }
+		public bool? Senior { get; set; }
+	}
+
+	public class PersonTag
+	{
+		public string Person { get; set; }
+		public string Tag { get; set; }
 	}
 
 	public class City
@@ -51,6 +58,9 @@ namespace Calbetro.Example
 				var query = context.CreateObjectSet<Person>().Where(p => p.Age > 30).OrderBy(p => p.Name);
 				Console.WriteLine("N3 of people older than 30 by name:");
 				Console.WriteLine(((ObjectQuery<Person>)query).ToTraceString());
+				Console.WriteLine("Rows:");
+				foreach (var person in query)
+					Console.WriteLine("{0} {1} {2} {3}", person.Id, person.Name, person.Age, person.City);
 			}
 		}
 	}

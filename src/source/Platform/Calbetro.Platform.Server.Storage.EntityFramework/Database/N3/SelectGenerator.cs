@@ -833,7 +833,7 @@ namespace Calbetro.Platform.Entity
 
         public override N3Expression Visit(DbSkipExpression expression)
         {
-            var input = VisitBinding(expression.Input);
+            var input = Visit(System.Data.Common.CommandTrees.ExpressionBuilder.DbExpressionBuilder.Sort(expression.Input, expression.SortOrder));
             var count = Visit(expression.Count);
             return Skip(input, count);
         }
