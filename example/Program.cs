@@ -22,6 +22,12 @@ namespace Calbetro.Example
 		public string Tag { get; set; }
 	}
 
+	public class PersonVisit
+	{
+		public string Person { get; set; }
+		public string City { get; set; }
+	}
+
 	public class City
 	{
 		public string Id { get; set; }

@@ -29,6 +29,11 @@ namespace Calbetro.Platform.Entity
 				generator = new InsertGenerator();
 				resultType = ((DbInsertCommandTree)commandTree).Returning?.ResultType.EdmType;
 			}
+			else if (commandTree is DbUpdateCommandTree)
+			{
+				generator = new UpdateGenerator();
+				resultType = ((DbUpdateCommandTree)commandTree).Returning?.ResultType.EdmType;
+			}
 			else if (commandTree is DbDeleteCommandTree)
 			{
 				generator = new DeleteGenerator();

@@ -101,11 +101,11 @@ namespace Calbetro.Platform.Entity
 			return property != null && property.Nullable;
 		}
 
-		/// <summary>The member holds a name of another object</summary>
+		/// <summary>The member holds the name of an object: a reference (qname) or the object's own id</summary>
 		public static bool IsReference(this EdmMember member)
 		{
 			var type = member.TypeUsage.EdmType;
-			return type is RefType || type.Name == "qname";
+			return type is RefType || type.Name == "qname" || type.Name == "id";
 		}
 	}
 }

@@ -40,7 +40,7 @@ namespace Calbetro.Platform.Entity
             var constExpr = expression.Left as DbConstantExpression;
             if (constExpr == null)
                 constExpr = expression.Right as DbConstantExpression;
-            return ResolveInstanceName((string)constExpr.Value);
+            return GetCalbetroValue(constExpr, (DbExpression)(expression.Left as DbPropertyExpression) ?? expression.Right);
         }
     }
 }
