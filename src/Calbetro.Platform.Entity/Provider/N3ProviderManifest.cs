@@ -4,19 +4,44 @@ using System.Data.Common;
 using System.Data.Metadata.Edm;
 using System.Linq;
 using System.Xml;
+using System.Xml.Linq;
 
 namespace Calbetro.Platform.Entity
 {
 	/// <summary>
-	/// The store types of the provider, in the namespace "Calbetro" (ProviderManifest.xml)
+	/// The store types of the provider, in the namespace "Calbetro" (ProviderManifest.xml), and its store
+	/// functions: those of BuiltinFunctionProvider
 	/// </summary>
 	internal sealed class N3ProviderManifest : DbXmlEnabledProviderManifest
 	{
 		public static readonly N3ProviderManifest Instance = new N3ProviderManifest();
 
 		private N3ProviderManifest()
-			: base(GetResource("ProviderManifest.xml"))
+			: base(GetManifest())
 		{
+		}
+
+		private static XmlReader GetManifest()
+		{
+			var document = XDocument.Load(GetResource("ProviderManifest.xml"));
+			var ns = document.Root.Name.Namespace;
+			document.Root.Add(new XElement(ns + "Functions",
+				BuiltinFunctionProvider.Functions.Select(f => new XElement(ns + "Function",
+					new XAttribute("Name", f.Name),
+					new XAttribute("BuiltIn", "true"),
+					new XElement(ns + "ReturnType", new XAttribute("Type", StoreTypeName(f.CodeReturns))),
+					f.Parameters.Select(p => new XElement(ns + "Parameter",
+						new XAttribute("Name", p.Name),
+						new XAttribute("Type", StoreTypeName(p.CodeType)),
+						new XAttribute("Mode", "In")))))));
+			return document.CreateReader();
+		}
+
+		/// <summary>The EDM type (as manifest functions name their types) of a CLR type named as in Function.CodeType ("Int32")</summary>
+		private static string StoreTypeName(string codeType)
+		{
+			var clrType = Type.GetType("System." + codeType, true);
+			return PrimitiveType.GetEdmPrimitiveTypes().First(t => t.ClrEquivalentType == clrType).Name;
 		}
 
 		internal static XmlReader GetResource(string name)

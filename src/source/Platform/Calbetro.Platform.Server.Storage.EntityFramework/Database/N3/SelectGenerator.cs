@@ -1623,6 +1623,11 @@ namespace Calbetro.Platform.Entity
 
         public N3Expression TestEquals(N3Expression left, N3Expression right)
         {
+            // a filter (such as a boolean store function) compared with a boolean constant
+            if (right.Output.OutputVar == null && left.Output.OutputVar != null && left.Output.OutputVar.IsLiteral<bool>())
+            {
+                return left.Output.OutputVar.GetValue<bool>() ? right : Not(right);
+            }
             if (!right.Statements.Any() && right.Output.Equals(Null))
             {
                 return Not(left);
