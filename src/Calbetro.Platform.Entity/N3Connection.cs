@@ -14,6 +14,7 @@ namespace Calbetro.Platform.Entity
 	{
 		private string connectionString = string.Empty;
 		private ConnectionState state = ConnectionState.Closed;
+		private System.Transactions.Transaction enlistedTransaction;
 
 		public N3Connection()
 		{
@@ -71,6 +72,7 @@ namespace Calbetro.Platform.Entity
 		public override void Close()
 		{
 			Model = null;
+			enlistedTransaction = null;
 			state = ConnectionState.Closed;
 		}
 
@@ -81,8 +83,20 @@ namespace Calbetro.Platform.Entity
 
 		public override void EnlistTransaction(System.Transactions.Transaction transaction)
 		{
-			if (transaction != null)
-				N3TransactionManager.EnlistTransaction(this, transaction);
+			// Entity Framework enlists again a connection that Open has enlisted already
+			if (transaction == null || transaction.Equals(enlistedTransaction))
+				return;
+			var model = Model;
+			N3TransactionManager.EnlistTransaction(this, transaction);
+			enlistedTransaction = transaction;
+			// the connection that began the transaction model gets its model back on commit or rollback, the others here
+			transaction.TransactionCompleted += (sender, e) =>
+			{
+				if (!transaction.Equals(enlistedTransaction))
+					return;
+				enlistedTransaction = null;
+				Model = model;
+			};
 		}
 
 		protected override DbTransaction BeginDbTransaction(IsolationLevel isolationLevel)

@@ -37,5 +37,13 @@ namespace Calbetro.Platform.Entity
 			TransactionModel.Rollback();
 			connection.Model = originalModel;
 		}
+
+		/// <summary>A transaction disposed before Commit or Rollback rolls back, as Entity Framework expects</summary>
+		protected override void Dispose(bool disposing)
+		{
+			if (disposing && ReferenceEquals(connection.Model, TransactionModel))
+				Rollback();
+			base.Dispose(disposing);
+		}
 	}
 }
