@@ -208,7 +208,7 @@ namespace Calbetro.Platform.Entity
 			if (info.Type.PrimitiveTypeKind == System.Data.Metadata.Edm.PrimitiveTypeKind.Int32)
 				return int.Parse(literal.LocalName);
 
-			return literal.ToClientString();
+			return GetString(ordinal);
 		}
 
 		private T GetLiteralValue<T>(int ordinal)

@@ -172,6 +172,11 @@ namespace Calbetro.Logics.Engine
 			forms[N3.LogicsMath.Average] = Aggregate(values => values.Length == 0 ? null : Values.Divide(Values.Sum(values), values.Length));
 			forms[N3.LogicsMath.Min] = Aggregate(values => Values.Extreme(values, -1));
 			forms[N3.LogicsMath.Max] = Aggregate(values => Values.Extreme(values, 1));
+			// A command's text keeps its description in the query body (N3Expression.FromString reads it from there):
+			// `x assert:input ..`, `x assert:output ?row`, `x cmw:inputFormat ..` and `x cmw:outputFormat ( (?v type) .. )`
+			// say what the query takes and gives. They are always true, not facts to match against the model.
+			foreach (var description in new[] { Names.N3.Assert.Input, Names.N3.Assert.Output, Names.Root.CreateName("inputFormat"), Names.Root.CreateName("outputFormat") })
+				forms[description] = (s, a, b, env) => One(env);
 		}
 
 		private static Form Comparison(Func<int, bool> test) => (s, a, b, env) =>

@@ -191,10 +191,10 @@ namespace Calbetro.Platform.Entity {
 				ComplexLiteralManager.CreateLiteral(
 						parameters.Select(
 							p =>
-							Logics.Names.Internal.Variable.CreateName(p.ParameterName)));
+							Logics.Names.Internal.Variable.CreateName(p.BaseName)));
 
 			var parameterNames =
-				parameters.Select(p => p.ParameterName)
+				parameters.Select(p => p.BaseName)
 					.ToArray();
 
 			var result = queryResult;
@@ -308,7 +308,7 @@ namespace Calbetro.Platform.Entity {
 			protected KeyValuePair<string, QName>[] CreateParameterValues() {
 				return this.command.Parameters.Cast<N3Parameter>()
 					.Select(p => new KeyValuePair<string, QName>(
-									 p.ParameterName,
+									 p.BaseName,
 									 this.ResolveParameter(p.ParameterName, p.DbType, p.Value)))
 					.ToArray();
 			}
