@@ -31,6 +31,9 @@ namespace Calbetro.Platform.Entity
 
 		public QName ModelName { get; private set; }
 
+		/// <summary>The extension description of a .cmwex model, null for other models</summary>
+		public N3ExtendedModelInfo ModelInfoEx { get; private set; }
+
 		/// <summary>Statements that queries see beside the model, such as the security context</summary>
 		public List<Statement> ContextStatements { get; private set; }
 
@@ -59,9 +62,24 @@ namespace Calbetro.Platform.Entity
 			if (databases.Length == 0)
 				throw new InvalidOperationException("The connection string names no database");
 			var modelManager = DataServer.Instance.ModelManager;
-			if (builder.InitDir != null)
-				modelManager.DbModelInitFileDir = builder.InitDir;
-			Model = modelManager.LoadModel(builder.Databases, databases, true).Model;
+			N3Model loaded;
+			// InitDir holds for this connection's databases only: other connections keep the manager's own folder
+			lock (modelManager)
+			{
+				var initDir = modelManager.DbModelInitFileDir;
+				if (builder.InitDir != null)
+					modelManager.DbModelInitFileDir = builder.InitDir;
+				try
+				{
+					loaded = modelManager.LoadModel(builder.Databases, databases, true);
+				}
+				finally
+				{
+					modelManager.DbModelInitFileDir = initDir;
+				}
+			}
+			Model = loaded.Model;
+			ModelInfoEx = loaded.ModelInfoEx;
 			ModelName = Model.Name;
 			state = ConnectionState.Open;
 			if (System.Transactions.Transaction.Current != null)
@@ -71,6 +89,7 @@ namespace Calbetro.Platform.Entity
 		public override void Close()
 		{
 			Model = null;
+			ModelInfoEx = null;
 			state = ConnectionState.Closed;
 		}
 

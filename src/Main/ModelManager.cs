@@ -361,6 +361,7 @@ namespace Calbetro.Platform.Entity
 		public void ReloadModelFromDisk(string connectionString)
 		{
 			var connectionStringBuilder = new ConnectionStringBuilder(connectionString);
+			DisposeModel(connectionStringBuilder.Databases);
 			foreach (var oneFile in connectionStringBuilder.DatabasesArray)
 			{
 				CreateOrLoadDatabase(oneFile, true);
