@@ -53,16 +53,7 @@ namespace Calbetro.Platform.Entity
 		/// <summary>The EDM type of a store type: strings for names, ids and strings, else the XML Schema type's</summary>
 		public override TypeUsage GetEdmType(TypeUsage storeType)
 		{
-			var edmType = PrimitiveType.GetEdmPrimitiveType(((PrimitiveType)storeType.EdmType).PrimitiveTypeKind);
-			if (edmType.PrimitiveTypeKind == PrimitiveTypeKind.String)
-				return TypeUsage.CreateStringTypeUsage(edmType, true, false);
-			if (edmType.PrimitiveTypeKind == PrimitiveTypeKind.Decimal)
-				return TypeUsage.CreateDecimalTypeUsage(edmType);
-			if (edmType.PrimitiveTypeKind == PrimitiveTypeKind.DateTime)
-				return TypeUsage.CreateDateTimeTypeUsage(edmType, null);
-			if (edmType.PrimitiveTypeKind == PrimitiveTypeKind.Time)
-				return TypeUsage.CreateTimeTypeUsage(edmType, null);
-			return TypeUsage.CreateDefaultTypeUsage(edmType);
+			return CreateTypeUsage(PrimitiveType.GetEdmPrimitiveType(((PrimitiveType)storeType.EdmType).PrimitiveTypeKind));
 		}
 
 		public override TypeUsage GetStoreType(TypeUsage edmType)
@@ -71,15 +62,19 @@ namespace Calbetro.Platform.Entity
 			var storeType = GetStoreTypes().FirstOrDefault(t => t.PrimitiveTypeKind == kind && t.Name != "qname" && t.Name != "id");
 			if (storeType == null)
 				throw new NotSupportedException(string.Format("No store type for {0}", kind));
-			if (kind == PrimitiveTypeKind.String)
-				return TypeUsage.CreateStringTypeUsage(storeType, true, false);
-			if (kind == PrimitiveTypeKind.Decimal)
-				return TypeUsage.CreateDecimalTypeUsage(storeType);
-			if (kind == PrimitiveTypeKind.DateTime)
-				return TypeUsage.CreateDateTimeTypeUsage(storeType, null);
-			if (kind == PrimitiveTypeKind.Time)
-				return TypeUsage.CreateTimeTypeUsage(storeType, null);
-			return TypeUsage.CreateDefaultTypeUsage(storeType);
+			return CreateTypeUsage(storeType);
+		}
+
+		private static TypeUsage CreateTypeUsage(PrimitiveType type)
+		{
+			switch (type.PrimitiveTypeKind)
+			{
+				case PrimitiveTypeKind.String: return TypeUsage.CreateStringTypeUsage(type, true, false);
+				case PrimitiveTypeKind.Decimal: return TypeUsage.CreateDecimalTypeUsage(type);
+				case PrimitiveTypeKind.DateTime: return TypeUsage.CreateDateTimeTypeUsage(type, null);
+				case PrimitiveTypeKind.Time: return TypeUsage.CreateTimeTypeUsage(type, null);
+				default: return TypeUsage.CreateDefaultTypeUsage(type);
+			}
 		}
 
 		protected override XmlReader GetDbInformation(string informationType)
