@@ -57,8 +57,16 @@ namespace Calbetro.Platform.Entity
 			return TypeUsage.CreateDefaultTypeUsage(storeType);
 		}
 
+		/// <summary>The store schema (StoreSchemaDefinition.ssdl, StoreSchemaMapping.msl); null for the conceptual
+		/// schema, which EF then gives from its own SchemaInformation CSDL</summary>
 		protected override XmlReader GetDbInformation(string informationType)
 		{
+			if (informationType == StoreSchemaDefinition)
+				return GetResource("StoreSchemaDefinition.ssdl");
+			if (informationType == StoreSchemaMapping)
+				return GetResource("StoreSchemaMapping.msl");
+			if (informationType == ConceptualSchemaDefinition)
+				return null;
 			throw new ProviderIncompatibleException(string.Format("The provider has no {0}", informationType));
 		}
 	}

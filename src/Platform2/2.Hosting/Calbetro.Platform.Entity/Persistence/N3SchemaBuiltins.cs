@@ -427,7 +427,7 @@ namespace Calbetro.Platform.Entity
             {
                 QName propertyType = model.GetFact(property, Names.Common.PropertyType);
                 bool ordered = model.HasFact(property, Names.Common.PropertyAttributes, Names.Common.Ordered);
-                if (N3SchemaHelpers.IsClassType(model, propertyType))
+                if (propertyType != null)
                 {
                     QName[] classes = model.GetSubjects(Names.Common.Property, property).ToArray();
                     foreach (QName cls in classes)
@@ -466,7 +466,7 @@ namespace Calbetro.Platform.Entity
             IEnumerable<QName> tables = EnumerateMultiValueTables(model);
             foreach (QName table in tables)
             {
-                properties.Add(new Tuple<QName, QName>(table, Names.Common.Id));
+                properties.AddRange(EnumerateTableProperties(model, table));
             }
             return properties;
         }

@@ -285,10 +285,6 @@ namespace Calbetro.Platform.Entity
                 //  Замена переменных typeMap-выражения на уже вычисленные иначе ObjectLanguage-парсер падает, обнаружив, что
                 // простые евары пишутся с одним подчеркиванием (_a).
                 var typeMap = N3Expression.FromString((string)metadataProperty.Value);
-                if (typeMap.Output.OutputVar == null)
-                {
-                    throw new NotSupportedException();
-                }
                 var replace = new ReplaceVarsVisitor(NewVariable);
 
                 var replaced = replace.Translate(typeMap.Statements).ToList();

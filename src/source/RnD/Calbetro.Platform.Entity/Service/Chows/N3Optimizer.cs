@@ -120,8 +120,11 @@ namespace Calbetro.Platform.Entity
                     var statement = sourceStatements[i];
                     var refs = VariablesReferencedVisitor.GetVars(statement);
                     if (!statement.Predicate.Equals(Logics.Names.N3.Lambda.Bind) &&
-                        refs.Intersect(varsSet).Any())
+                        refs.Intersect(varsSet).Any() && !varsSet.IsSupersetOf(refs))
+                    {
                         varsSet.UnionWith(refs);
+                        i = -1; // from the start again: an earlier statement may bind the new variables
+                    }
                 }
                 for (int i = 0; i < sourceStatements.Count; i++)
                 {
