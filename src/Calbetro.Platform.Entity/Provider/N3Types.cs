@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.Metadata.Edm;
+using System.Linq;
 using Calbetro.Logics;
 using Xsd = Calbetro.Logics.NTriples.N3.Xsd;
 
@@ -30,21 +31,10 @@ namespace Calbetro.Platform.Entity
 			{ "guid", PrimitiveTypeKind.Guid },
 		};
 
-		private static readonly Dictionary<PrimitiveTypeKind, string> xsdNames = new Dictionary<PrimitiveTypeKind, string>
-		{
-			{ PrimitiveTypeKind.String, "string" },
-			{ PrimitiveTypeKind.Boolean, "boolean" },
-			{ PrimitiveTypeKind.Byte, "byte" },
-			{ PrimitiveTypeKind.Int16, "short" },
-			{ PrimitiveTypeKind.Int32, "int" },
-			{ PrimitiveTypeKind.Int64, "long" },
-			{ PrimitiveTypeKind.Decimal, "decimal" },
-			{ PrimitiveTypeKind.Double, "double" },
-			{ PrimitiveTypeKind.Single, "float" },
-			{ PrimitiveTypeKind.DateTime, "dateTime" },
-			{ PrimitiveTypeKind.Time, "duration" },
-			{ PrimitiveTypeKind.Guid, "guid" },
-		};
+		/// <summary>The XML Schema type of each kind: the first name that <see cref="kinds"/> gives it</summary>
+		private static readonly Dictionary<PrimitiveTypeKind, string> xsdNames = kinds
+			.GroupBy(pair => pair.Value)
+			.ToDictionary(group => group.Key, group => group.First().Key);
 
 		/// <summary>The EDM primitive type of an N3 type; names of classes and other non-XML Schema types are strings</summary>
 		public static PrimitiveType N3ToEdmPrimitiveType(QName type)

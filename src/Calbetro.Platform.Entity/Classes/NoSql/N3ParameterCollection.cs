@@ -10,12 +10,10 @@ namespace Calbetro.Platform.Entity
     /// </summary>
     internal sealed class N3ParameterCollection : DbParameterCollection
     {
-        private readonly N3Command command;
         private readonly List<N3Parameter> items = new List<N3Parameter>();
 
         public N3ParameterCollection(N3Command command)
         {
-            this.command = command;
         }
 
         internal void ParameterNameChanged(N3Parameter parameter, string oldName, string newName)
