@@ -12,8 +12,8 @@ namespace Calbetro.Platform.Entity.Tests
 {
 	public class DynamicPropertyTests
 	{
-		private static string[] Rows(ObjectContext context, string esql) =>
-			context.CreateQuery<DbDataRecord>(esql).ToList()
+		private static string[] Rows(ObjectContext context, string esql, params ObjectParameter[] parameters) =>
+			context.CreateQuery<DbDataRecord>(esql, parameters).ToList()
 				.Select(r => string.Join(",", Enumerable.Range(0, r.FieldCount).Select(i => r.IsDBNull(i) ? "null" : r.GetValue(i).ToString())))
 				.OrderBy(r => r).ToArray();
 
@@ -52,6 +52,8 @@ namespace Calbetro.Platform.Entity.Tests
 			{
 				manager.AddDynamicProperty(new DbContext(context, false), new DynamicMetadataManager.PropertyInfo { N3Id = "age", N3Type = "xsd.int" });
 				Assert.Equal(new[] { "Person.1,34", "Person.2,27", "Person.3,41" }, Rows(context, "SELECT d.id, d.age FROM ShopEntities.dynamic AS d"));
+				Assert.Equal(new[] { "Person.3,41" }, Rows(context, "SELECT d.id, d.age FROM ShopEntities.dynamic AS d WHERE d.id = 'Person.3'"));
+				Assert.Equal(new[] { "Person.2,27" }, Rows(context, "SELECT d.id, d.age FROM ShopEntities.dynamic AS d WHERE d.id = @id", new ObjectParameter("id", "Person.2")));
 				Assert.ThrowsAny<EntityException>(() => Rows(context, "SELECT d.name FROM ShopEntities.dynamic AS d"));
 			}
 			manager.Clear();

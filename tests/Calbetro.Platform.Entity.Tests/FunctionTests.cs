@@ -27,6 +27,7 @@ namespace Calbetro.Platform.Entity.Tests
 				context.CreateObjectSet<Person>().AddObject(new Person { Name = "Newborn", Born = DateTime.UtcNow });
 				context.SaveChanges();
 				Assert.Equal(new[] { "Newborn" }, Values<string>(context, "SELECT VALUE p.Name FROM ShopEntities.People AS p WHERE Calbetro.ISTODAY(p.Born)"));
+				Assert.Equal(new[] { false, true }, Values<bool>(context, "SELECT VALUE Calbetro.ISTODAY(p.Born) FROM ShopEntities.People AS p WHERE p.Name IN {'Ann', 'Newborn'} ORDER BY p.Name"));
 
 				var error = Assert.ThrowsAny<EntityException>(() => Values<object>(context, "SELECT VALUE Calbetro.NOSUCH(p.Age) FROM ShopEntities.People AS p"));
 				Assert.Contains("Calbetro.NOSUCH", error.Message);

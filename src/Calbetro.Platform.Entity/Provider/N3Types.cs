@@ -95,7 +95,7 @@ namespace Calbetro.Platform.Entity
 		public static bool IsReference(this EdmMember member)
 		{
 			var type = member.TypeUsage.EdmType;
-			return type is RefType || type.Name == "qname" || type.Name == "id";
+			return type is RefType || type.Name == "qname" || type.Name == "id" || member.IsIdentity();
 		}
 	}
 }

@@ -202,8 +202,8 @@ namespace Calbetro.Logics.Engine
 		[Builtin("http://calbetro.com/ontology/function#isToday")]
 		public static bool IsToday(DateTime left, out bool right)
 		{
-			right = true;
-			return left.Date == (left.Kind == DateTimeKind.Utc ? DateTime.UtcNow.Date : DateTime.Today);
+			right = left.Date == (left.Kind == DateTimeKind.Utc ? DateTime.UtcNow.Date : DateTime.Today);
+			return true;
 		}
 	}
 }
