@@ -479,7 +479,7 @@ namespace Calbetro.Platform.Entity
         static bool IsBuiltIn(QName predicate)
         {
             return (predicate.Parent.Equals(Logics.Names.N3.Assert.Ns) || predicate.Parent.Equals(N3.Math.Ns) ||
-                    predicate.Parent.Equals(N3.Math.Ns) || predicate.Parent.Equals(N3Builtins.Root) ||
+                    predicate.Parent.Equals(Logics.Names.N3.Time.Ns) || predicate.Parent.Equals(N3Builtins.Root) ||
                     predicate.Equals(Logics.Names.N3.Lambda.Bind) || predicate.Equals(N3.NotEqualTo));
         }
 
