@@ -9,7 +9,7 @@ namespace Calbetro.Platform.Entity.Tests
 {
 	public class FunctionTests
 	{
-		private static T[] Values<T>(ObjectContext context, string esql) => context.CreateQuery<T>(esql).ToArray();
+		private static T[] Values<T>(ObjectContext context, string esql, params ObjectParameter[] parameters) => context.CreateQuery<T>(esql, parameters).ToArray();
 
 		[Fact]
 		public void EntitySqlCallsTheProviderFunctions()
@@ -20,7 +20,7 @@ namespace Calbetro.Platform.Entity.Tests
 				Assert.Equal(20L, Values<long>(context, "SELECT VALUE Calbetro.CENTURY(p.Born)" + ann).Single());
 				Assert.Equal(new DateTime(1990, 5, 17), Values<DateTime>(context, "SELECT VALUE Calbetro.STARTOFDAY(p.Born)" + ann).Single());
 				Assert.Equal(new DateTime(1990, 5, 1), Values<DateTime>(context, "SELECT VALUE Calbetro.STARTOFMONTH(p.Born)" + ann).Single());
-				Assert.Equal(new[] { "Ann", "Bob" }, context.CreateQuery<string>("SELECT VALUE p.Name FROM ShopEntities.People AS p WHERE Calbetro.CENTURY(p.Born) = @c ORDER BY p.Name", new ObjectParameter("c", 20L)).ToArray());
+				Assert.Equal(new[] { "Ann", "Bob" }, Values<string>(context, "SELECT VALUE p.Name FROM ShopEntities.People AS p WHERE Calbetro.CENTURY(p.Born) = @c ORDER BY p.Name", new ObjectParameter("c", 20L)));
 				Assert.Equal(642902400L, Values<long>(context, "SELECT VALUE Calbetro.INSECONDS(p.Born)" + ann).Single());
 				Assert.Equal(134m, Values<decimal>(context, "SELECT VALUE Calbetro.ADD(p.Age, 100)" + ann).Single());
 				Assert.Equal(new[] { "Ann", "Cid" }, Values<string>(context, "SELECT VALUE p.Name FROM ShopEntities.People AS p WHERE Calbetro.GREATER(p.Age, 30) ORDER BY p.Name"));
