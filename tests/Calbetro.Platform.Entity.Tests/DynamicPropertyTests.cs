@@ -10,6 +10,10 @@ using Xunit;
 
 namespace Calbetro.Platform.Entity.Tests
 {
+	/// <summary>DynamicMetadataManager clears EF's metadata cache for the whole process, which breaks a workspace
+	/// that another test is loading at that moment: these tests run alone</summary>
+	[CollectionDefinition(nameof(DynamicPropertyTests), DisableParallelization = true)]
+	[Collection(nameof(DynamicPropertyTests))]
 	public class DynamicPropertyTests
 	{
 		private static string[] Rows(ObjectContext context, string esql, params ObjectParameter[] parameters) =>
