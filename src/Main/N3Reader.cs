@@ -23,6 +23,9 @@ namespace Calbetro.Platform.Entity
 		private readonly Calbetro.Logics.Formulae.QueryResult queryResult;
 		private readonly System.Collections.Generic.IEnumerator<Calbetro.Logics.QName> reader;
 		private int rowsAffected;
+		private bool? hasRows;
+		private bool firstRowPending;
+		private bool closed;
 
 		public N3Reader(N3Command cmd, QueryResult queryResult)
 		{
@@ -42,6 +45,7 @@ namespace Calbetro.Platform.Entity
 		public override void Close()
 		{
 			GC.SuppressFinalize(this);
+			this.closed = true;
 			this.reader.TryDispose();
 			this.queryResult.TryDispose();
 		}
@@ -265,12 +269,13 @@ namespace Calbetro.Platform.Entity
 
 		public override int GetValues(object[] values)
 		{
-			for (var i = 0; i < values.Length; i++)
+			var count = Math.Min(values.Length, FieldCount);
+			for (var i = 0; i < count; i++)
 			{
 				values[i] = GetValue(i);
 			}
 
-			return values.Length;
+			return count;
 		}
 
 		public override bool IsDBNull(int ordinal)
@@ -280,12 +285,15 @@ namespace Calbetro.Platform.Entity
 
 		public override bool NextResult()
 		{
-			return this.Read();
+			return false;
 		}
 
 		public override bool Read()
 		{
-			var hasNext = this.reader.MoveNext();
+			var hasNext = this.firstRowPending || this.reader.MoveNext();
+			this.firstRowPending = false;
+			if (this.hasRows == null)
+				this.hasRows = hasNext;
 			var hasValue = (hasNext && this.reader.Current != null);
 			if (!hasNext)
 			{
@@ -319,12 +327,17 @@ namespace Calbetro.Platform.Entity
 
 		public override bool HasRows
 		{
-			get { return reader.Current != null; }
+			get
+			{
+				if (this.hasRows == null)
+					this.hasRows = this.firstRowPending = this.reader.MoveNext();
+				return this.hasRows.Value;
+			}
 		}
 
 		public override bool IsClosed
 		{
-			get { return this.reader == null; }
+			get { return this.closed; }
 		}
 
 		public override int RecordsAffected

@@ -74,6 +74,20 @@ namespace Calbetro.Platform.Entity.Tests
 				Assert.Equal(new[] { typeof(int), typeof(string), typeof(int), typeof(decimal), typeof(DateTime) }, table.Columns.Cast<DataColumn>().Take(5).Select(c => c.DataType));
 				Assert.Equal(new object[] { 13, "Bob", 27, 3100.0m, new DateTime(1997, 11, 2), DBNull.Value, "Clerk" }, table.Rows[1].ItemArray);
 			}
+
+			using (var connection = Open())
+			{
+				// the same command run again with a new text runs the new text
+				var command = People(connection, "min", 25);
+				command.ExecuteReader().Close();
+				command.CommandText = PeopleQuery.Replace("math:notLessThan", "math:lessThan");
+				using (var reader = command.ExecuteReader())
+				{
+					Assert.True(reader.Read());
+					Assert.Equal(14, reader.GetInt32(0));
+					Assert.False(reader.Read());
+				}
+			}
 		}
 
 		[Theory]
@@ -90,6 +104,7 @@ namespace Calbetro.Platform.Entity.Tests
 			using (var connection = Open())
 			using (var reader = People(connection, "min", 0).ExecuteReader())
 			{
+				Assert.True(reader.HasRows);
 				Assert.True(reader.Read());
 				Assert.Equal(7, reader.FieldCount);
 				Assert.Equal("title", reader.GetName(6));

@@ -190,6 +190,9 @@ namespace Calbetro.Platform.Entity
         {
             this.direction = direction;
             this.sourceVersion = sourceVersion;
+            IsNullable = isNullable;
+            Precision = precision;
+            Scale = scale;
             Value = value;
         }
 

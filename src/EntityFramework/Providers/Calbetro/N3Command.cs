@@ -104,6 +104,7 @@ namespace Calbetro.Platform.Entity {
 				if (this.CommandText == value)
 					return;
 				this.Expression = N3Expression.FromString(value);
+				this.selectQuery = null;
 
 				if (this.Expression.Output.Properties == null)
 					this.ColumnTypes = new ColumnInfo[0];
@@ -336,7 +337,7 @@ namespace Calbetro.Platform.Entity {
 				: base(command) { }
 
 			public override DbDataReader ExecuteDbDataReader(CommandBehavior behavior) {
-				var updatedObjects = this.DoUpdate();
+				var updatedObjects = this.DoUpdate(true);
 				var affectedRowCount = updatedObjects.Count();
 				var cloned = this.command.CloneQuery(affectedRowCount != 0 ? updatedObjects.First().ToClientString() : null);
 				N3Reader result;
@@ -356,7 +357,7 @@ namespace Calbetro.Platform.Entity {
 				return updatedObjects.Count();
 			}
 
-			private IEnumerable<QName> DoUpdate() {
+			private IEnumerable<QName> DoUpdate(bool single = false) {
 				var expr = (N3UpdateExpression)this.command.expression;
 				var entity = expr.UpdateTarget != null
 					? new[] { expr.UpdateTarget }
@@ -373,6 +374,8 @@ namespace Calbetro.Platform.Entity {
 					}
 				}
 
+				if (single && entity.Length > 1)
+					throw new NotSupportedException();
 				foreach (var id in entity)
 					this.DoUpdate(id);
 
