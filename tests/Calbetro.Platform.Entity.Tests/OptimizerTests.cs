@@ -22,5 +22,14 @@ namespace Calbetro.Platform.Entity.Tests
 			var result = Optimize("?v1 <http://x#p> ?v2. 1 log:equalTo 2.");
 			Assert.Equal(N3.Parse("assert:true log:equalTo assert:false."), result);
 		}
+
+		[Fact]
+		public void AnIfIsUnfoldedOnlyWhenALaterNotEqualToRulesOutItsSkipBranch()
+		{
+			const string ifThenElse = "?v1 <http://x#p> ?v2. { ?v1 <http://x#r> ?v3 } assert:iff ( { ?v3 <http://x#s> 1 } { 1 log:equalTo ?v2 } ). ";
+			Assert.Equal(N3.Parse("?v1 <http://x#p> ?v2. ?v1 <http://x#r> ?v3. ?v3 <http://x#s> 1."), Optimize(ifThenElse + "?v2 log:notEqualTo 1."));
+			var other = ifThenElse + "?v2 <http://x#q> 1.";
+			Assert.Equal(N3.Parse(other), Optimize(other));
+		}
 	}
 }

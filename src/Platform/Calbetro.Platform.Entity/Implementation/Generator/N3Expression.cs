@@ -79,6 +79,8 @@ namespace Calbetro.Platform.Entity
                     {
                         var outVar = formula[Logics.Names.N3.Assert.Input];
                         var inList = outVar as IEnumerable<QName>;
+                        if (inList != null)
+                            input.Properties = inList.Select((v, i) => new ParameterDescription(v.LocalName, null, i, v)).ToArray();
                         outVar = formula[Logics.Names.N3.Assert.Output];
                         if (outVar is IEnumerable<QName>)
                             outVar = ((IEnumerable<QName>) outVar).SingleOrDefault();

@@ -742,7 +742,7 @@ namespace Calbetro.Platform.Entity
                     outVariable = right2.Output.OutputVar;
 					if (!left2.Output.OutputVar.Equals(outVar) && left2.Output.OutputVar.IsVariable() && outVariable.IsVariable())
 					{
-						leftNullableProps.Add(left2.Output.OutputVar, outVariable);
+						leftNullableProps[left2.Output.OutputVar] = outVariable;
 					}
 
 					leftInput = Conjunction(leftInput, Bind(left2, outVariable, leftListedIsoled));
@@ -1751,7 +1751,7 @@ namespace Calbetro.Platform.Entity
 
             if (pos < args.Count)
             {
-                throw new ExpressionFunctionBadArgumentException(function.Parameters[pos - 1].Name, name);
+                throw new ExpressionFunctionBadArgumentException(pos > 0 ? function.Parameters[pos - 1].Name : (pos + 1).ToString(), name);
             }
 
             if (args.Count == 2 && function.Returns.Equals(Names.BoolType))

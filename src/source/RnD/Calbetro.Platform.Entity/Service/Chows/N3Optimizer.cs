@@ -261,8 +261,8 @@ namespace Calbetro.Platform.Entity
                         for (var k = i + 1; k < sourceStatements.Count; k++)
                         {
                             var stmt = sourceStatements[k];
-                            if (stmt.Predicate.Equals(N3.NotEqualTo) && stmt.Subject.Equals(skipBranchStatement.Subject) && stmt.Object.Equals(skipBranchStatement.Object) ||
-                                stmt.Subject.Equals(skipBranchStatement.Object) && stmt.Object.Equals(skipBranchStatement.Subject))
+                            if (stmt.Predicate.Equals(N3.NotEqualTo) && (stmt.Subject.Equals(skipBranchStatement.Subject) && stmt.Object.Equals(skipBranchStatement.Object) ||
+                                stmt.Subject.Equals(skipBranchStatement.Object) && stmt.Object.Equals(skipBranchStatement.Subject)))
                             {
                                 sourceStatements[i] = condition;
                                 sourceStatements.Insert(i + 1, branchStatement);
