@@ -48,6 +48,11 @@ namespace Calbetro.Platform.Entity.Tests
 				Assert.Equal(2, groups.Count);
 				Assert.Equal(new object[] { "City.1", 75, 34, 41, 37.5 }, new object[] { groups[0].Key, groups[0].Sum, groups[0].Min, groups[0].Max, groups[0].Average });
 				Assert.Equal(27, groups[1].Sum);
+
+				// two keys, one aggregate: every row of a group counts in it
+				var counts = context.CreateObjectSet<Person>().GroupBy(p => new { Named = p.Name != null, Lisbon = p.City == "City.1" })
+					.Select(g => new { g.Key.Lisbon, Count = g.Count() }).ToList();
+				Assert.Equal(new[] { "False 2", "True 2" }, counts.Select(c => c.Lisbon + " " + c.Count).OrderBy(c => c));
 			}
 		}
 

@@ -64,7 +64,8 @@ namespace Calbetro.Platform.Entity
 
     private static IEnumerable<QName> DoGroupBy(GroupByAlgorithm[] groupAlgorithms, IEnumerable<QName> source)
     {
-      var sortedSource = DoSortBy(groupAlgorithms.Select(ga => false), source, true);
+      var keyCount = source.Cast<IEnumerable<QName>>().Select(row => row.Count() - groupAlgorithms.Length).FirstOrDefault();
+      var sortedSource = DoSortBy(Enumerable.Repeat(false, keyCount), source, true);
       var totalCount = groupAlgorithms.Count();
       QName[] totalAggregateData = null;
       List<QName>[] aggregateData = null;
@@ -157,6 +158,10 @@ namespace Calbetro.Platform.Entity
         var t = typeof(Aggregates);
         var mn = groupAlgorithm.Function.ToUpper();
         var method = t.GetMethod(mn, BindingFlags.Public | BindingFlags.Static);
+        if (method == null)
+        {
+          throw new NotSupportedException("Aggregate function " + groupAlgorithm.Function + " is not supported");
+        }
 
         aggregateData[i] = (QName)method.Invoke(null, new object[] { input });
       }
@@ -487,6 +492,10 @@ namespace Calbetro.Platform.Entity
         return false;
       }
       var find = left.Current.GetValueOrDefault<string>();
+      if (find == null)
+      {
+        return false;
+      }
 
       right = value.IndexOf(find) + 1;
       return true;
@@ -525,7 +534,7 @@ namespace Calbetro.Platform.Entity
     [Builtin("http://calbetro.com/logics/time#century")]
     public static bool Century(DateTime left, out decimal right)
     {
-      right = left.Year / 100 + 1;
+      right = (left.Year - 1) / 100 + 1;
       return true;
     }
 

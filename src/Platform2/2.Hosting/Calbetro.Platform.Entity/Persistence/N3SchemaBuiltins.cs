@@ -54,7 +54,7 @@ namespace Calbetro.Platform.Entity
             return null;
         }
 
-        private static readonly string singleUnderscorePattern = @"([^_])(_)([^_])";
+        private static readonly string singleUnderscorePattern = @"(?<=[^_])_(?=[^_])";
 
         private static readonly Regex singleUnderscoreRegex = new Regex(singleUnderscorePattern);
 
@@ -68,7 +68,7 @@ namespace Calbetro.Platform.Entity
 
         private static string UnescapeId(string id)
         {
-            id = singleUnderscoreRegex.Replace(id, "$1.$3");
+            id = singleUnderscoreRegex.Replace(id, ".");
             id = id.Replace("__", "_");
             return id;
         }
