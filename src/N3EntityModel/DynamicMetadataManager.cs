@@ -30,6 +30,7 @@ namespace Calbetro.Platform.Entity
 		}
 
 		private readonly ReaderWriterLock userCacheLock = new ReaderWriterLock();
+		private LockCookie? upgradeCookie;
 
 		public void SetDynamicPropertyCollection(DbContext connection, IEnumerable<PropertyInfo> properties)
 		{
@@ -103,7 +104,7 @@ namespace Calbetro.Platform.Entity
 		{
 			if(userCacheLock.IsReaderLockHeld)
 			{
-				userCacheLock.UpgradeToWriterLock(int.MaxValue);
+				upgradeCookie = userCacheLock.UpgradeToWriterLock(int.MaxValue);
 			}
 			else
 			{
@@ -113,7 +114,16 @@ namespace Calbetro.Platform.Entity
 
 		private void WriteUnlock()
 		{
-			userCacheLock.ReleaseWriterLock();
+			if(upgradeCookie.HasValue)
+			{
+				var cookie = upgradeCookie.Value;
+				upgradeCookie = null;
+				userCacheLock.DowngradeFromWriterLock(ref cookie);
+			}
+			else
+			{
+				userCacheLock.ReleaseWriterLock();
+			}
 		}
 
 		public void ReadLock()

@@ -30,6 +30,14 @@ namespace Calbetro.Platform.Entity.Tests
 			}
 			using (var context = Fixture.OpenShop(database))
 				Assert.Equal("Eve", Find(context, "Person.5").Name);
+
+			// ids given on several threads at once: the model keeps the last of them
+			using (var connection = new N3Connection("Database=" + database))
+			{
+				connection.Open();
+				System.Threading.Tasks.Parallel.For(0, 10000, i => DataServer.Instance.CounterManager.GenerateId(connection, "Person"));
+				Assert.Equal(10005, connection.Model.GetFact((QName)Literals.CreateLiteral("Person"), CounterManager.Names.CounterValue).GetValue<int>());
+			}
 		}
 
 		[Fact]

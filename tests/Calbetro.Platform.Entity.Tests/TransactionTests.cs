@@ -61,6 +61,9 @@ namespace Calbetro.Platform.Entity.Tests
 					Assert.Same(first.Model, ((N3Connection)((EntityConnection)context.Connection).StoreConnection).Model);
 					Assert.Contains("Eve", context.CreateObjectSet<Person>().Select(p => p.Name).ToList());
 				}
+				// another database cannot join the transaction
+				using (var other = new N3Connection("Database=" + Fixture.CopyOfShop()))
+					Assert.Throws<System.NotSupportedException>(() => other.Open());
 				scope.Complete();
 				scope.Dispose();
 				Assert.IsNotType<Logics.Transaction>(second.Model);

@@ -30,8 +30,8 @@ namespace Calbetro.Platform.Entity {
 				var modelCounters = GetModelCounters(connection);
 				modelCounters.counters.TryGetValue(prefix, out result);
 				modelCounters.counters[prefix] = ++result;
+				connection.Model.ReplaceFactObject((QName)Literals.CreateLiteral(prefix), Names.CounterValue, Literals.CreateLiteral(result));
 			}
-			connection.Model.ReplaceFactObject((QName)Literals.CreateLiteral(prefix), Names.CounterValue, Literals.CreateLiteral(result));
 			return result;
 		}
 

@@ -28,7 +28,15 @@ namespace Calbetro.Platform.Entity
 
 		public void SinglePhaseCommit(SinglePhaseEnlistment singlePhaseEnlistment)
 		{
-			N3TransactionManager.CommitTransaction(transactionKey);
+			try
+			{
+				N3TransactionManager.CommitTransaction(transactionKey);
+			}
+			catch (Exception e)
+			{
+				singlePhaseEnlistment.Aborted(e);
+				return;
+			}
 			singlePhaseEnlistment.Committed();
 		}
 

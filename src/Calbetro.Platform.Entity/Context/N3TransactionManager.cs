@@ -43,7 +43,7 @@ namespace Calbetro.Platform.Entity
 				{
 					if (!object.ReferenceEquals(connection.Model, transactionInfo.OriginalModel))
 					{
-						return;
+						throw new NotSupportedException("Distributed transactions are not supported");
 					}
 					if (transactionInfo.MsTransaction != null && !object.ReferenceEquals(transactionInfo.MsTransaction, msTransaction))
 					{
@@ -56,6 +56,7 @@ namespace Calbetro.Platform.Entity
 					transactionInfo.MsTransactionStep = new N3PromotableTransaction(connection, transactionInfo);
 					if (!msTransaction.EnlistPromotableSinglePhase(transactionInfo.MsTransactionStep))
 					{
+						transactionsByMsTransaction.Remove(msTransaction);
 						throw new NotSupportedException("Distributed transactions are not supported");
 					}
 				}
@@ -87,8 +88,14 @@ namespace Calbetro.Platform.Entity
 			lock (transactionsLock)
 			{
 				var transactionInfo = (TransactionInfo)transactionKey;
-				transactionInfo.SimpleTransaction.Commit();
-				transactionsByMsTransaction.Remove(transactionInfo.MsTransaction);
+				try
+				{
+					transactionInfo.SimpleTransaction.Commit();
+				}
+				finally
+				{
+					transactionsByMsTransaction.Remove(transactionInfo.MsTransaction);
+				}
 			}
 		}
 
