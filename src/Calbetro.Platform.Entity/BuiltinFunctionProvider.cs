@@ -27,7 +27,7 @@ namespace Calbetro.Platform.Entity
 			public static QName FunctionLessOrEquals = N3.Math.NotGreaterThan;
 			public static QName FunctionGreaterOrEquals = N3.Math.NotLessThan;
 			public static QName FunctionDivide = N3.Math.Quotient;
-			public static QName FunctionQutient = N3.Math.IntegerQuotient;
+			public static QName FunctionQuotient = N3.Math.IntegerQuotient;
 			public static QName FunctionRemainder = N3.Math.Remainder;
 			public static QName FunctionAdd = N3.Math.Sum;
 			public static QName FunctionSubtract = N3.Math.Difference;
@@ -114,7 +114,7 @@ namespace Calbetro.Platform.Entity
 			var mathNames = new KeyValuePair<string, QName>[]
 			                {
 			                	new KeyValuePair<string, QName>("DIVIDE", Names.FunctionDivide),
-			                	new KeyValuePair<string, QName>("QUOTIENT", Names.FunctionQutient),
+			                	new KeyValuePair<string, QName>("QUOTIENT", Names.FunctionQuotient),
 			                	new KeyValuePair<string, QName>("REMAINDER", Names.FunctionRemainder),
 			                	new KeyValuePair<string, QName>("ADD", Names.FunctionAdd),
 			                	new KeyValuePair<string, QName>("SUBTRACT", Names.FunctionSubtract),

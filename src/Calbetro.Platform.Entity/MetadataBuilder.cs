@@ -94,7 +94,7 @@ namespace Calbetro.Platform.Entity
             this.AddToMembers(this.dynamicSSpaceSet.ElementType, storageProperty);
 
             // Add S/C mapping
-            this.CreateAndAddStorageSclarMapping(conceptualProperty, storageProperty);
+            this.CreateAndAddStorageScalarMapping(conceptualProperty, storageProperty);
         }
 
         public MetadataBuilder(MetadataWorkspace ws)
@@ -218,8 +218,8 @@ namespace Calbetro.Platform.Entity
             var toEndMemberPropInfo = typeof(NavigationProperty).GetProperty("ToEndMember");
             toEndMemberPropInfo.SetValue(navigationProperty, toEndMember, EmptyArray);
 
-            var relationshipTypePrioInfo = typeof(NavigationProperty).GetProperty("RelationshipType");
-            relationshipTypePrioInfo.SetValue(navigationProperty, association, EmptyArray);
+            var relationshipTypePropInfo = typeof(NavigationProperty).GetProperty("RelationshipType");
+            relationshipTypePropInfo.SetValue(navigationProperty, association, EmptyArray);
         }
 
         private AssociationSet CreateAssociationSet(
@@ -300,8 +300,8 @@ namespace Calbetro.Platform.Entity
             var realKey = string.Format("{0}.{1}:{2}.{3}", fromProperty.DeclaringType.NamespaceName, fromProperty.DeclaringType.Name, toProperty.DeclaringType.NamespaceName, toProperty.DeclaringType.Name);
             var mapItem = mappingItemCollection.GetValue(realKey, false);
 
-            var addMemberlMapMethodInfo = mapItem.GetType().GetMethod("AddMemberMap", BindingFlags.NonPublic | BindingFlags.Instance);
-            addMemberlMapMethodInfo.Invoke(mapItem, new object[] { mapping });
+            var addMemberMapMethodInfo = mapItem.GetType().GetMethod("AddMemberMap", BindingFlags.NonPublic | BindingFlags.Instance);
+            addMemberMapMethodInfo.Invoke(mapItem, new object[] { mapping });
         }
 
         private void CreateAndAddStorageAssociationMapping(AssociationSet association, AssociationSet storageAssociation, EdmMember storageProperty)
@@ -347,12 +347,12 @@ namespace Calbetro.Platform.Entity
             var addTypeMappingMethodInfo = setMappingType.GetMethod("AddTypeMapping", BindingFlags.NonPublic | BindingFlags.Instance);
             addTypeMappingMethodInfo.Invoke(setMapping, new object[] { typeMapping });
 
-            var scalarProMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageScalarPropertyMapping");
+            var scalarPropMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageScalarPropertyMapping");
             var fromScalarMapping = Activator.CreateInstance(
-                scalarProMappingType,
+                scalarPropMappingType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { modelToStorageProperty, toStorageProperty ?? storageToStorageProperty }, null);
             var toScalarMapping = Activator.CreateInstance(
-                scalarProMappingType,
+                scalarPropMappingType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { modelFromStorageProperty, fromStorageProperty ?? storageFromStorageProperty }, null);
 
             var endMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageEndPropertyMapping");
@@ -380,7 +380,7 @@ namespace Calbetro.Platform.Entity
             fragmentAddPropertyInfo.Invoke(fragment, new object[] { fromEnd });
             fragmentAddPropertyInfo.Invoke(fragment, new object[] { toEnd });
             
-            var addConditionProMappingAction = new Action<EdmMember>(m => { throw new Exception(string.Format("Duplicate member: {0}", m)); });
+            var addConditionPropMappingAction = new Action<EdmMember>(m => { throw new Exception(string.Format("Duplicate member: {0}", m)); });
 
             if (toStorageProperty != null)
             {
@@ -390,14 +390,14 @@ namespace Calbetro.Platform.Entity
                     BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { null, toStorageProperty, null, false }, null);
 
                 var addConditionPropertyInfo = fragmentMappingType.GetMethod("AddConditionProperty", BindingFlags.NonPublic | BindingFlags.Instance);
-                addConditionPropertyInfo.Invoke(fragment, new object[] { toFragment, addConditionProMappingAction });
+                addConditionPropertyInfo.Invoke(fragment, new object[] { toFragment, addConditionPropMappingAction });
             }
 
             var rootMethodAddFragmentInfo = typeMappingType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
             rootMethodAddFragmentInfo.Invoke(typeMapping, new object[] { fragment });
         }
 
-        private void CreateAndAddStorageSclarMapping(EdmProperty property, EdmProperty storageProperty)
+        private void CreateAndAddStorageScalarMapping(EdmProperty property, EdmProperty storageProperty)
         {
             ItemCollection cspace = null;
             var res = this.workspace.TryGetItemCollection(DataSpace.CSSpace, out cspace);
@@ -426,9 +426,9 @@ namespace Calbetro.Platform.Entity
             var fragmentMappings = mappingFragmentsProperty.GetValue(firstTypeMapping, new object[0]) as IEnumerable<object>;
             var fragment = fragmentMappings.Single();
 
-            var scalarProMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageScalarPropertyMapping");
+            var scalarPropMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageScalarPropertyMapping");
             var mapping = Activator.CreateInstance(
-                scalarProMappingType,
+                scalarPropMappingType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { property, storageProperty }, null);
 
             var fragmentMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageMappingFragment");
@@ -517,13 +517,13 @@ namespace Calbetro.Platform.Entity
             var cltType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntityType");
             
             var propNameSubj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(mtName, 0).ToClientString();
-            var propNameObjc = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(mtName, 1).ToClientString();
+            var propNameObj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(mtName, 1).ToClientString();
 
             var propSubj = CreateStorageProperty(propNameSubj, "string", false);
-            var propObjec = CreateStorageProperty(propNameObjc, "string", false);
+            var propObj = CreateStorageProperty(propNameObj, "string", false);
 
-            var members = new[] { propSubj, propObjec };
-            var keyMembers = new string[] { propSubj.Name, propObjec.Name };
+            var members = new[] { propSubj, propObj };
+            var keyMembers = new string[] { propSubj.Name, propObj.Name };
             var ns = "Model.Store";
             var type = Activator.CreateInstance(
                 cltType,
@@ -584,7 +584,7 @@ namespace Calbetro.Platform.Entity
             var addFragmentPropertyMethodInfo = entityMappingType.BaseType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
             addFragmentPropertyMethodInfo.Invoke(objectStorageEntityProjectMapping, new object[] { objectStorageEntityProjectPropertyMapping });
 
-            this.CreateAndAddStorageSclarMapping(mapFrom.ElementType.Properties.Single(), mapTo.ElementType.Properties.Single());
+            this.CreateAndAddStorageScalarMapping(mapFrom.ElementType.Properties.Single(), mapTo.ElementType.Properties.Single());
         }
 
         private void RegisterDynamicObjectMapping()

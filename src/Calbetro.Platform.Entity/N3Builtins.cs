@@ -318,14 +318,14 @@ namespace Calbetro.Platform.Entity
       public static void Do(T[] array, IComparer<T> comparer)
       {
         var n = array.Length;
-        var auxilliary = new T[n];
+        var auxiliary = new T[n];
         for (var width = 1; width < n; width = 2 * width)
         {
           for (var i = 0; i < n; i = i + 2 * width)
           {
-            BottomUpMerge(array, comparer, i, Math.Min(i + width, n), Math.Min(i + 2 * width, n), auxilliary);
+            BottomUpMerge(array, comparer, i, Math.Min(i + width, n), Math.Min(i + 2 * width, n), auxiliary);
           }
-          auxilliary.CopyTo(array, 0);
+          auxiliary.CopyTo(array, 0);
         }
       }
 

@@ -252,10 +252,10 @@ namespace Calbetro.Platform.Entity
             }
 
             [Builtin("http://calbetro.com/ontology/ui#toClientString")]
-            public static bool ToClientString(QName qname, out string clienstString)
+            public static bool ToClientString(QName qname, out string clientString)
             {
-                clienstString = qname.ToClientString();
-                return clienstString != null;
+                clientString = qname.ToClientString();
+                return clientString != null;
             }
         }
     }

@@ -227,7 +227,7 @@ namespace Calbetro.Platform.Entity
 	                }
                 }
             }
-            else if (forceNullCheck || (property.IsNullabe() || nullableProjections.Contains(input.Output.OutputVar)) && !noNullCheck)
+            else if (forceNullCheck || (property.IsNullable() || nullableProjections.Contains(input.Output.OutputVar)) && !noNullCheck)
             {
                 var nilProp = NewVariable();
                 var st = ComplexLiteralManager.CreateLiteral(new Statement(inVar, propName, newVar));
@@ -699,10 +699,10 @@ namespace Calbetro.Platform.Entity
 
                 left2 = Replace(left2, leftOutput, outVar);
                 right2 = Replace(right2, rightOutput, outVar);
-                var leftListedIsoled = resultArray.Contains(right2.Output.OutputVar);
+                var leftListedIsolated = resultArray.Contains(right2.Output.OutputVar);
                 var rightListedIsolated = resultArray.Contains(left2.Output.OutputVar);
 
-                var leftLiteral = isLeftNullable || leftListedIsoled || leftExp is DbNullExpression;
+                var leftLiteral = isLeftNullable || leftListedIsolated || leftExp is DbNullExpression;
                 var rightLiteral = isRightNullable || rightListedIsolated || rightExp is DbNullExpression;
 
                 QName outVariable = null;
@@ -720,7 +720,7 @@ namespace Calbetro.Platform.Entity
 						rightNullableProps[right2.Output.OutputVar] = outVariable;
                     }
 
-                    leftInput = Conjunction(leftInput, Bind(left2, outVariable, leftListedIsoled));
+                    leftInput = Conjunction(leftInput, Bind(left2, outVariable, leftListedIsolated));
                     rightInput = Conjunction(rightInput, Bind(right2, outVariable, rightListedIsolated));
 
                 }
@@ -745,7 +745,7 @@ namespace Calbetro.Platform.Entity
 						leftNullableProps[left2.Output.OutputVar] = outVariable;
 					}
 
-					leftInput = Conjunction(leftInput, Bind(left2, outVariable, leftListedIsoled));
+					leftInput = Conjunction(leftInput, Bind(left2, outVariable, leftListedIsolated));
 					rightInput = Conjunction(rightInput, right2);
                 }
 
@@ -871,11 +871,11 @@ namespace Calbetro.Platform.Entity
         {
             var temp = nullableScan;
             nullableScan = true;
-            var descriptons = expression.Arguments.Select(a => Visit(a)).ToArray();
+            var descriptions = expression.Arguments.Select(a => Visit(a)).ToArray();
             nullableScan = temp;
 
-            var result = Conjunction(descriptons);
-            var args = descriptons.Select(i => i.Output.OutputVar).ToArray();
+            var result = Conjunction(descriptions);
+            var args = descriptions.Select(i => i.Output.OutputVar).ToArray();
             var rowType = expression.ResultType.EdmType as RowType;
 
             var outVar = NewVariable();

@@ -85,7 +85,7 @@ namespace Calbetro.Platform.Entity
 			return member.Name == Names.Common.Id.ToClientString();
 		}
 
-		public static bool IsNullabe(this EdmMember member)
+		public static bool IsNullable(this EdmMember member)
 		{
 			var property = member as EdmProperty;
 			return property != null && property.Nullable;
