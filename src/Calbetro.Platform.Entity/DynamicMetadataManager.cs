@@ -32,9 +32,9 @@ namespace Calbetro.Platform.Entity
 		private readonly ReaderWriterLock userCacheLock = new ReaderWriterLock();
 		private LockCookie? upgradeCookie;
 
-		public void SetDynamicPropertyCollection(DbContext connection, IEnumerable<PropertyInfo> properties)
+		public void SetDynamicPropertyCollection(DbContext context, IEnumerable<PropertyInfo> properties)
 		{
-			var metadataBuilder = MetadataBuilder.CreateMetadataBuilder(connection);
+			var metadataBuilder = MetadataBuilder.CreateMetadataBuilder(context);
 
 			try
 			{
@@ -53,9 +53,9 @@ namespace Calbetro.Platform.Entity
 			}
 		}
 
-		public void AddDynamicProperty(DbContext connection, PropertyInfo p)
+		public void AddDynamicProperty(DbContext context, PropertyInfo p)
 		{
-			var metadataBuilder = MetadataBuilder.CreateMetadataBuilder(connection);
+			var metadataBuilder = MetadataBuilder.CreateMetadataBuilder(context);
 
 			try
 			{

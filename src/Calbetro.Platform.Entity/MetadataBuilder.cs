@@ -108,9 +108,9 @@ namespace Calbetro.Platform.Entity
         private void AddToMembers(MetadataItem item, EdmMember member)
         {
             var membersField = typeof(StructuralType).GetField("_members", BindingFlags.NonPublic | BindingFlags.Instance);
-            var membersValue = membersField.GetValue(item) as IList<EdmMember>;
-            var readonlyField = membersValue.GetType().BaseType.GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
-            readonlyField.SetValue(membersValue, false);
+            var members = membersField.GetValue(item) as IList<EdmMember>;
+            var readonlyField = members.GetType().BaseType.GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
+            readonlyField.SetValue(members, false);
 
             if (item is EntityType)
             {
@@ -119,15 +119,15 @@ namespace Calbetro.Platform.Entity
                 propertiesField.SetValue(item, null);
             }
 
-            membersValue.Add(member);
-            readonlyField.SetValue(membersValue, true);
+            members.Add(member);
+            readonlyField.SetValue(members, true);
         }
 
-        private void AddToEntitySets(EntityContainer set, EntitySetBase member)
+        private void AddToEntitySets(EntityContainer container, EntitySetBase member)
         {
             var baseEntitySetsField = typeof(EntityContainer)
                 .GetField("_baseEntitySets", BindingFlags.NonPublic | BindingFlags.Instance);
-            var baseEntitySets = baseEntitySetsField.GetValue(set) as IList<EntitySetBase>;
+            var baseEntitySets = baseEntitySetsField.GetValue(container) as IList<EntitySetBase>;
             var sourceProperty = baseEntitySets.GetType().GetProperty("Source", BindingFlags.NonPublic | BindingFlags.Instance);
             baseEntitySets = sourceProperty.GetValue(baseEntitySets, new object[0]) as IList<EntitySetBase>;
             var readonlyField = baseEntitySets.GetType().BaseType.GetField("_readOnly", BindingFlags.NonPublic | BindingFlags.Instance);
@@ -141,12 +141,12 @@ namespace Calbetro.Platform.Entity
         {
             var sourceProperty = collection.GetType()
                 .GetProperty("Source", BindingFlags.NonPublic | BindingFlags.Instance);
-            var item = sourceProperty.GetValue(collection, new object[0]) as ICollection<GlobalItem>;
-            var readonlyField = item.GetType()
+            var items = sourceProperty.GetValue(collection, new object[0]) as ICollection<GlobalItem>;
+            var readonlyField = items.GetType()
                 .GetField("_readOnly", BindingFlags.Instance | BindingFlags.NonPublic);
-            readonlyField.SetValue(item, false);
-            item.Add(member);
-            readonlyField.SetValue(item, true);
+            readonlyField.SetValue(items, false);
+            items.Add(member);
+            readonlyField.SetValue(items, true);
         }
 
         private EdmMember CreateNavigationProperty(EntityType type, string name, RelationshipMultiplicity multiplicity)
@@ -255,9 +255,9 @@ namespace Calbetro.Platform.Entity
             AddToMembers(association, from);
 
             //AssociationSet
-            ItemCollection ssrc = null;
-            this.workspace.TryGetItemCollection(dataSpace, out ssrc);
-            var container = ssrc.Single(s => s is EntityContainer) as EntityContainer;
+            ItemCollection itemCollection = null;
+            this.workspace.TryGetItemCollection(dataSpace, out itemCollection);
+            var container = itemCollection.Single(s => s is EntityContainer) as EntityContainer;
             var assocSet = Activator.CreateInstance(
                 typeof(AssociationSet),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { association.Name, association }, null) as AssociationSet;
@@ -281,17 +281,17 @@ namespace Calbetro.Platform.Entity
 
             setReadOnlyMethod.Invoke(assocSet, EmptyArray);
             AddToEntitySets(container, assocSet);
-            AddToMetadataCollection(ssrc, association);
+            AddToMetadataCollection(itemCollection, association);
 
             return assocSet;
         }
 
         private void CreateAndAddPropertyMapping(EdmMember fromProperty, EdmMember toProperty, string mappingClassName, DataSpace dataSpace)
         {
-            ItemCollection src = null;
-            this.workspace.TryGetItemCollection(dataSpace, out src);
+            ItemCollection itemCollection = null;
+            this.workspace.TryGetItemCollection(dataSpace, out itemCollection);
             
-            var mappingItemCollection = src as System.Data.Mapping.MappingItemCollection;
+            var mappingItemCollection = itemCollection as System.Data.Mapping.MappingItemCollection;
             var mappingType = typeof(EdmProperty).Assembly.GetType(SYSTEM_DATA_MAPPING + mappingClassName);
             var mapping = Activator.CreateInstance(
                 mappingType,
@@ -322,13 +322,13 @@ namespace Calbetro.Platform.Entity
             ItemCollection cspace = null;
             var res = this.workspace.TryGetItemCollection(DataSpace.CSSpace, out cspace);
             var mapItemCollection = cspace as System.Data.Mapping.MappingItemCollection;
-            var cSpaceEntityContainer = mapItemCollection.Single();
+            var containerMapping = mapItemCollection.Single();
             
-            var fromMasked = association.ElementType.RelationshipEndMembers[1].GetEntityType();
-            var toMasked = association.ElementType.RelationshipEndMembers[0].GetEntityType();
+            var modelFromType = association.ElementType.RelationshipEndMembers[1].GetEntityType();
+            var modelToType = association.ElementType.RelationshipEndMembers[0].GetEntityType();
 
-            var modelFromStorageProperty = fromMasked.Properties.Single(p => p.IsIdentity());
-            var modelToStorageProperty = toMasked.Properties.Single(p => p.IsIdentity());
+            var modelFromStorageProperty = modelFromType.Properties.Single(p => p.IsIdentity());
+            var modelToStorageProperty = modelToType.Properties.Single(p => p.IsIdentity());
 
             var storageFromStorageProperty = fromStorageType.Properties.Single(p => p.IsIdentity());
             var storageToStorageProperty = toStorageType.Properties.Single(p => p.IsIdentity());
@@ -336,9 +336,9 @@ namespace Calbetro.Platform.Entity
             var setMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageAssociationSetMapping");
             var setMapping = Activator.CreateInstance(
                 setMappingType,
-                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { association, cSpaceEntityContainer }, null);
-            var addAssocSetMappingMethodInfo = cSpaceEntityContainer.GetType().GetMethod("AddAssociationSetMapping", BindingFlags.NonPublic | BindingFlags.Instance);
-            addAssocSetMappingMethodInfo.Invoke(cSpaceEntityContainer, new object[] { setMapping });
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { association, containerMapping }, null);
+            var addAssocSetMappingMethodInfo = containerMapping.GetType().GetMethod("AddAssociationSetMapping", BindingFlags.NonPublic | BindingFlags.Instance);
+            addAssocSetMappingMethodInfo.Invoke(containerMapping, new object[] { setMapping });
 
             var typeMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageAssociationTypeMapping");
             var typeMapping = Activator.CreateInstance(
@@ -385,16 +385,16 @@ namespace Calbetro.Platform.Entity
             if (toStorageProperty != null)
             {
                 var conditionType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageConditionPropertyMapping");
-                var toFragment = Activator.CreateInstance(
+                var conditionMapping = Activator.CreateInstance(
                     conditionType,
                     BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { null, toStorageProperty, null, false }, null);
 
                 var addConditionPropertyInfo = fragmentMappingType.GetMethod("AddConditionProperty", BindingFlags.NonPublic | BindingFlags.Instance);
-                addConditionPropertyInfo.Invoke(fragment, new object[] { toFragment, addConditionPropMappingAction });
+                addConditionPropertyInfo.Invoke(fragment, new object[] { conditionMapping, addConditionPropMappingAction });
             }
 
-            var rootMethodAddFragmentInfo = typeMappingType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
-            rootMethodAddFragmentInfo.Invoke(typeMapping, new object[] { fragment });
+            var addFragmentMethodInfo = typeMappingType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
+            addFragmentMethodInfo.Invoke(typeMapping, new object[] { fragment });
         }
 
         private void CreateAndAddStorageScalarMapping(EdmProperty property, EdmProperty storageProperty)
@@ -402,7 +402,7 @@ namespace Calbetro.Platform.Entity
             ItemCollection cspace = null;
             var res = this.workspace.TryGetItemCollection(DataSpace.CSSpace, out cspace);
             var mapItemCollection = cspace as System.Data.Mapping.MappingItemCollection;
-            var cSpaceEntityContainer = mapItemCollection.Single();
+            var containerMapping = mapItemCollection.Single();
 
             var type = property.DeclaringType;
             var storageType = storageProperty.DeclaringType;
@@ -412,12 +412,12 @@ namespace Calbetro.Platform.Entity
             var container = space.Single(s => s is EntityContainer) as EntityContainer;
             var entitySet = container.BaseEntitySets.Single(s => s.ElementType == type);
 
-            var entitySetMapsPropertyInfo = cSpaceEntityContainer.GetType().GetProperty("EntitySetMaps", BindingFlags.NonPublic | BindingFlags.Instance);
+            var entitySetMapsPropertyInfo = containerMapping.GetType().GetProperty("EntitySetMaps", BindingFlags.NonPublic | BindingFlags.Instance);
             var setMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageSetMapping");
             var typeMappingsPropertyInfo = setMappingType.GetProperty("TypeMappings", BindingFlags.NonPublic | BindingFlags.Instance);
             var setPropertyInfo = setMappingType.GetProperty("Set", BindingFlags.NonPublic | BindingFlags.Instance);
 
-            var entitySetMaps = entitySetMapsPropertyInfo.GetValue(cSpaceEntityContainer, new object[0]) as IEnumerable<object>;
+            var entitySetMaps = entitySetMapsPropertyInfo.GetValue(containerMapping, new object[0]) as IEnumerable<object>;
             var setMapping = entitySetMaps.Single(s => setPropertyInfo.GetValue(s, new object[0]) == entitySet);
             var typeMappings = typeMappingsPropertyInfo.GetValue(setMapping, new object[0]) as IEnumerable<object>;
             
@@ -438,17 +438,17 @@ namespace Calbetro.Platform.Entity
         
         private EntityType CreateAndAddClrEntityType(Type clrType)
         {
-            ItemCollection ssrc = null;
-            this.workspace.TryGetItemCollection(DataSpace.OSpace, out ssrc);
+            ItemCollection itemCollection = null;
+            this.workspace.TryGetItemCollection(DataSpace.OSpace, out itemCollection);
 
-            var entityType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.ClrEntityType");
+            var clrEntityTypeType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.ClrEntityType");
             var type = Activator.CreateInstance(
-                entityType,
+                clrEntityTypeType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { clrType, clrType.Namespace, clrType.Name }, null) as EntityType;
-            var obje = CreateClrProperty(type, PrimitiveType.GetEdmPrimitiveType(PrimitiveTypeKind.String), "id", false);
+            var idProperty = CreateClrProperty(type, PrimitiveType.GetEdmPrimitiveType(PrimitiveTypeKind.String), "id", false);
 
-            AddToMembers(type, obje);
-            AddToMetadataCollection(ssrc, type);
+            AddToMembers(type, idProperty);
+            AddToMetadataCollection(itemCollection, type);
 
             var setReadOnlyMethod = typeof(MetadataItem).GetMethod("SetReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
             setReadOnlyMethod.Invoke(type, EmptyArray);
@@ -461,7 +461,7 @@ namespace Calbetro.Platform.Entity
             this.workspace.TryGetItemCollection(dataSpace, out space);
 
             // Create CS Type
-            var cltType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntityType");
+            var entityTypeType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntityType");
             EdmMember prop = null;
 
             if (dataSpace == DataSpace.CSpace)
@@ -477,7 +477,7 @@ namespace Calbetro.Platform.Entity
             var keyMembers = new string[] { "id" };
             var ns = dataSpace == DataSpace.CSpace ? "Model" : "Model.Store";
             var type = Activator.CreateInstance(
-                cltType,
+                entityTypeType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, ns, dataSpace, keyMembers, members }, null) as EntityType;
             AddToMetadataCollection(space, type);
 
@@ -493,31 +493,31 @@ namespace Calbetro.Platform.Entity
                 setName = "cmw." + entityType.Name;
             }
 
-            var cspaceEntityContainer = itemCollection.Single(s => s is EntityContainer) as EntityContainer;
+            var entityContainer = itemCollection.Single(s => s is EntityContainer) as EntityContainer;
 
-            var csType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntitySet");
+            var entitySetType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntitySet");
             var set = Activator.CreateInstance(
-                csType,
+                entitySetType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { entityType.Name, "cmw", setName, null, entityType }, null) as EntitySet;
 
             var setReadOnlyMethod = typeof(MetadataItem).GetMethod("SetReadOnly", BindingFlags.NonPublic | BindingFlags.Instance);
             setReadOnlyMethod.Invoke(set, EmptyArray);
-            AddToEntitySets(cspaceEntityContainer, set);
+            AddToEntitySets(entityContainer, set);
             return set;
         }
 
         private EntitySet CreateMultivalueEntityTypeAndSet(string propertyName)
         {
             ItemCollection space = null;
-            var mtName = Names.Common.DynamicClass;
-            var tableName = N3SchemaBuiltins.MakeMultivalueTable(mtName, propertyName.ToQName(), false).ToClientString();
+            var dynamicClass = Names.Common.DynamicClass;
+            var tableName = N3SchemaBuiltins.MakeMultivalueTable(dynamicClass, propertyName.ToQName(), false).ToClientString();
 
             this.workspace.TryGetItemCollection(DataSpace.SSpace, out space);
 
-            var cltType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntityType");
+            var entityTypeType = typeof(EdmProperty).Assembly.GetType("System.Data.Metadata.Edm.EntityType");
             
-            var propNameSubj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(mtName, 0).ToClientString();
-            var propNameObj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(mtName, 1).ToClientString();
+            var propNameSubj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(dynamicClass, 0).ToClientString();
+            var propNameObj = N3SchemaBuiltins.MakePropertyTypeForMultivalueProperty(dynamicClass, 1).ToClientString();
 
             var propSubj = CreateStorageProperty(propNameSubj, "string", false);
             var propObj = CreateStorageProperty(propNameObj, "string", false);
@@ -526,7 +526,7 @@ namespace Calbetro.Platform.Entity
             var keyMembers = new string[] { propSubj.Name, propObj.Name };
             var ns = "Model.Store";
             var type = Activator.CreateInstance(
-                cltType,
+                entityTypeType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { tableName, ns, DataSpace.SSpace, keyMembers, members }, null) as EntityType;
             AddToMetadataCollection(space, type);
             var set = CreateEntitySet(space, type, tableName);
@@ -536,53 +536,53 @@ namespace Calbetro.Platform.Entity
 
         private void CreateAndAddTypeMapping(string name, EntityType mapFrom, EntitySet mapTo)
         {
-            ItemCollection ssrc = null;
-            this.workspace.TryGetItemCollection(DataSpace.OCSpace, out ssrc);
+            ItemCollection itemCollection = null;
+            this.workspace.TryGetItemCollection(DataSpace.OCSpace, out itemCollection);
             var entityTypeMappingType = typeof(EdmProperty).Assembly.GetType("System.Data.Mapping.ObjectTypeMapping");
-            var objectProjectMapping = Activator.CreateInstance(
+            var objectTypeMapping = Activator.CreateInstance(
                 entityTypeMappingType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mapFrom, mapTo.ElementType }, null) as GlobalItem;
 
             var typeMappingCollectionType = typeof(EdmProperty).Assembly.GetType("System.Data.Mapping.DefaultObjectMappingItemCollection");
             var addInternalMappingMethodInfo = typeMappingCollectionType.GetMethod(
                 "AddInternalMapping", BindingFlags.NonPublic | BindingFlags.Instance);
-            addInternalMappingMethodInfo.Invoke(ssrc, new object[] { objectProjectMapping });
+            addInternalMappingMethodInfo.Invoke(itemCollection, new object[] { objectTypeMapping });
 
             this.CreateAndAddPropertyMapping(mapFrom.Properties.Single(), mapTo.ElementType.Properties.Single(), "ObjectPropertyMapping", DataSpace.OCSpace);
         }
 
         private void CreateAndAddStorageTypeMapping(string name, EntitySet mapFrom, EntitySet mapTo)
         {
-            ItemCollection ssrc = null;
-            this.workspace.TryGetItemCollection(DataSpace.CSSpace, out ssrc);
-            var mapItemCollection = ssrc as System.Data.Mapping.MappingItemCollection;
-            var objectStorageMappingCollection = mapItemCollection.Single();
+            ItemCollection itemCollection = null;
+            this.workspace.TryGetItemCollection(DataSpace.CSSpace, out itemCollection);
+            var mapItemCollection = itemCollection as System.Data.Mapping.MappingItemCollection;
+            var containerMapping = mapItemCollection.Single();
 
-            var addEntitySetMethodInfo = objectStorageMappingCollection.GetType().GetMethod("AddEntitySetMapping", BindingFlags.NonPublic | BindingFlags.Instance);
+            var addEntitySetMethodInfo = containerMapping.GetType().GetMethod("AddEntitySetMapping", BindingFlags.NonPublic | BindingFlags.Instance);
             var entitySetMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageEntitySetMapping");
-            var objectStorageSetProjectMapping = Activator.CreateInstance(
+            var entitySetMapping = Activator.CreateInstance(
                 entitySetMappingType,
-                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mapFrom, objectStorageMappingCollection }, null);
-            addEntitySetMethodInfo.Invoke(objectStorageMappingCollection, new object[] { objectStorageSetProjectMapping });
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mapFrom, containerMapping }, null);
+            addEntitySetMethodInfo.Invoke(containerMapping, new object[] { entitySetMapping });
 
             var entityMappingType = typeof(EdmProperty).Assembly.GetType("System.Data.Mapping.StorageEntityTypeMapping");
-            var objectStorageEntityProjectMapping = Activator.CreateInstance(
+            var entityTypeMapping = Activator.CreateInstance(
                 entityMappingType,
-                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { objectStorageSetProjectMapping }, null);
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { entitySetMapping }, null);
 
             var addTypeMappingSetMethodInfo = entitySetMappingType.BaseType.GetMethod("AddTypeMapping", BindingFlags.NonPublic | BindingFlags.Instance);
-            addTypeMappingSetMethodInfo.Invoke(objectStorageSetProjectMapping, new object[] { objectStorageEntityProjectMapping });
+            addTypeMappingSetMethodInfo.Invoke(entitySetMapping, new object[] { entityTypeMapping });
            
-            var addFragment = entityMappingType.GetMethod("AddType", BindingFlags.NonPublic | BindingFlags.Instance);
-            addFragment.Invoke(objectStorageEntityProjectMapping, new object[] { mapFrom.ElementType });
+            var addTypeMethodInfo = entityMappingType.GetMethod("AddType", BindingFlags.NonPublic | BindingFlags.Instance);
+            addTypeMethodInfo.Invoke(entityTypeMapping, new object[] { mapFrom.ElementType });
 
             var fragmentMappingType = typeof(NavigationProperty).Assembly.GetType("System.Data.Mapping.StorageMappingFragment");
-            var objectStorageEntityProjectPropertyMapping = Activator.CreateInstance(
+            var mappingFragment = Activator.CreateInstance(
                 fragmentMappingType,
-                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mapTo, objectStorageEntityProjectMapping, false }, null);
+                BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { mapTo, entityTypeMapping, false }, null);
             
-            var addFragmentPropertyMethodInfo = entityMappingType.BaseType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
-            addFragmentPropertyMethodInfo.Invoke(objectStorageEntityProjectMapping, new object[] { objectStorageEntityProjectPropertyMapping });
+            var addFragmentMethodInfo = entityMappingType.BaseType.GetMethod("AddFragment", BindingFlags.NonPublic | BindingFlags.Instance);
+            addFragmentMethodInfo.Invoke(entityTypeMapping, new object[] { mappingFragment });
 
             this.CreateAndAddStorageScalarMapping(mapFrom.ElementType.Properties.Single(), mapTo.ElementType.Properties.Single());
         }

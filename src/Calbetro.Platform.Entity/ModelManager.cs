@@ -209,20 +209,20 @@ namespace Calbetro.Platform.Entity
 				}
 
 				bool isCachedModel = false;
-				QName cachUri = null;
-				QName cachdB = null;
+				QName cacheUri = null;
+				QName cacheDbUri = null;
 
 				if (loaded == false && !string.IsNullOrEmpty(parsedUri.Cache))
 				{
-					cachUri = Calbetro.Logics.Names.Internal.Uri.CreateName("db:///").CreateName(parsedUri.Cache);
-					cachdB = Calbetro.Logics.Names.Internal.Uri.CreateName("file:" + parsedUri.Cache);
+					cacheUri = Calbetro.Logics.Names.Internal.Uri.CreateName("db:///").CreateName(parsedUri.Cache);
+					cacheDbUri = Calbetro.Logics.Names.Internal.Uri.CreateName("file:" + parsedUri.Cache);
 
 					isCachedModel = true;
 					if (File.Exists(parsedUri.Cache))
 					{
 						try
 						{
-							using (var cacheModel = Calbetro.Logics.Storage.Core.ModelManager.OpenPersistentModel(cachUri, cachdB))
+							using (var cacheModel = Calbetro.Logics.Storage.Core.ModelManager.OpenPersistentModel(cacheUri, cacheDbUri))
 							{
 								using (var ctx2 = Calbetro.Logics.ModelExtension.CreateQueryContext(cacheModel))
 								{
@@ -275,7 +275,7 @@ namespace Calbetro.Platform.Entity
 					if (isCachedModel)
 					{
 						using (var ctx2 = ModelExtension.CreateQueryContext(model))
-						using (var cache = Calbetro.Logics.Storage.Core.ModelManager.CreatePersistentModel(cachUri, cachdB, 
+						using (var cache = Calbetro.Logics.Storage.Core.ModelManager.CreatePersistentModel(cacheUri, cacheDbUri, 
 							ctx2.Target))
 						{
 							var filesList = Calbetro.Logics.ComplexLiteralManager.CreateLiteral(

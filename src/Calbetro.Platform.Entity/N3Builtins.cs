@@ -66,39 +66,39 @@ namespace Calbetro.Platform.Entity
     {
       var keyCount = source.Cast<IEnumerable<QName>>().Select(row => row.Count() - groupAlgorithms.Length).FirstOrDefault();
       var sortedSource = DoSortBy(Enumerable.Repeat(false, keyCount), source, true);
-      var totalCount = groupAlgorithms.Count();
-      QName[] totalAggregateData = null;
+      var aggregateCount = groupAlgorithms.Count();
+      QName[] groupKeys = null;
       List<QName>[] aggregateData = null;
       foreach (var sortedRow in sortedSource.Cast<IEnumerable<QName>>())
       {
         var sourceRow = sortedRow.ToArray();
-        var items = sourceRow.Length - totalCount;
-        var sourceKeys = sourceRow.Take(items).ToArray();
-        var aggregateFields = sourceRow.Skip(items).ToArray();
-        if (totalAggregateData != null)
+        var rowKeyCount = sourceRow.Length - aggregateCount;
+        var sourceKeys = sourceRow.Take(rowKeyCount).ToArray();
+        var aggregateFields = sourceRow.Skip(rowKeyCount).ToArray();
+        if (groupKeys != null)
         {
-          if (SourceKeysEquals(totalAggregateData, sourceKeys))
+          if (SourceKeysEquals(groupKeys, sourceKeys))
           {
             UpdateAggregateData(aggregateData, aggregateFields);
           }
           else
           {
-            yield return ComplexLiteralManager.CreateLiteral(totalAggregateData.Concat(CalculateAggregateData(groupAlgorithms, aggregateData)));
+            yield return ComplexLiteralManager.CreateLiteral(groupKeys.Concat(CalculateAggregateData(groupAlgorithms, aggregateData)));
             ClearAggregateData(aggregateData);
-            totalAggregateData = sourceKeys.ToArray();
+            groupKeys = sourceKeys.ToArray();
             UpdateAggregateData(aggregateData, aggregateFields);
           }
         }
         else
         {
           InitializeAggregateData(ref aggregateData, aggregateFields);
-          totalAggregateData = sourceKeys;
+          groupKeys = sourceKeys;
         }
       }
       
-      if (totalAggregateData != null)
+      if (groupKeys != null)
       {
-        yield return ComplexLiteralManager.CreateLiteral(totalAggregateData.Concat(CalculateAggregateData(groupAlgorithms, aggregateData)));
+        yield return ComplexLiteralManager.CreateLiteral(groupKeys.Concat(CalculateAggregateData(groupAlgorithms, aggregateData)));
       }
     }
 
@@ -236,10 +236,10 @@ namespace Calbetro.Platform.Entity
       return true;
     }
 
-    private static IEnumerable<QName> DoSortBy(IEnumerable<bool> sortAlgorithms, IEnumerable<QName> source, bool leaveKeys)
+    private static IEnumerable<QName> DoSortBy(IEnumerable<bool> descending, IEnumerable<QName> source, bool leaveKeys)
     {
-      var sortComparer = new SortComparer(sortAlgorithms);
-      var keyCount = sortAlgorithms.Count();
+      var sortComparer = new SortComparer(descending);
+      var keyCount = descending.Count();
       var materializedRows = source.Cast<IEnumerable<QName>>().ToArray();
 
       BottomUpMergeSort<IEnumerable<QName>>.Do(materializedRows, sortComparer);
@@ -376,11 +376,11 @@ namespace Calbetro.Platform.Entity
 
     private sealed class SortComparer : IComparer<IEnumerable<QName>>
     {
-      private readonly bool[] sortAlgorithms;
+      private readonly bool[] descending;
 
-      public SortComparer(IEnumerable<bool> sortAlgorithms)
+      public SortComparer(IEnumerable<bool> descending)
       {
-        this.sortAlgorithms = sortAlgorithms.ToArray();
+        this.descending = descending.ToArray();
       }
 
       public int Compare(IEnumerable<QName> left, IEnumerable<QName> right)
@@ -388,7 +388,7 @@ namespace Calbetro.Platform.Entity
         using (var leftEnumerator = left.GetEnumerator())
         using (var rightEnumerator = right.GetEnumerator())
         {
-          for (var i = 0; i < sortAlgorithms.Length; i++)
+          for (var i = 0; i < descending.Length; i++)
           {
             if (!leftEnumerator.MoveNext() || !rightEnumerator.MoveNext())
             {
@@ -396,10 +396,10 @@ namespace Calbetro.Platform.Entity
             }
             var leftColumn = leftEnumerator.Current;
             var rightColumn = rightEnumerator.Current;
-            var cr = sortAlgorithms[i] ? Compare(rightColumn, leftColumn) : Compare(leftColumn, rightColumn);
-            if (cr != 0)
+            var comparison = descending[i] ? Compare(rightColumn, leftColumn) : Compare(leftColumn, rightColumn);
+            if (comparison != 0)
             {
-              return cr;
+              return comparison;
             }
           }
           return 0;

@@ -359,27 +359,27 @@ namespace Calbetro.Platform.Entity {
 
 			private IEnumerable<QName> DoUpdate(bool single = false) {
 				var expr = (N3UpdateExpression)this.command.expression;
-				var entity = expr.UpdateTarget != null
+				var objectIds = expr.UpdateTarget != null
 					? new[] { expr.UpdateTarget }
 					: null;
 
-				if (entity == null) {
+				if (objectIds == null) {
 					var query = CreateQuery(Enumerable.Empty<N3Parameter>(), expr.UpdateCondition.Statements,
 											expr.UpdateCondition.Output.OutputVar);
 
 					using (var result = query.Invoke(command.n3Connection.Model.CreateQueryContext(),
 													 new Dictionary<string, QName>().ToArray(),
 													 command.n3Connection.ContextStatements)) {
-						entity = result.Select(st => st.Object).ToArray();
+						objectIds = result.Select(st => st.Object).ToArray();
 					}
 				}
 
-				if (single && entity.Length > 1)
+				if (single && objectIds.Length > 1)
 					throw new NotSupportedException();
-				foreach (var id in entity)
+				foreach (var id in objectIds)
 					this.DoUpdate(id);
 
-				return entity;
+				return objectIds;
 			}
 
 			private void DoUpdate(QName objectId) {
@@ -427,20 +427,20 @@ namespace Calbetro.Platform.Entity {
 				var query = this.command.Query;
 				var parameters = this.CreateParameterValues();
 
-				int mult;
+				int deletedCount;
 
 				using (var result = query.Invoke(this.command.n3Connection.Model.CreateQueryContext(), parameters, command.n3Connection.ContextStatements)) {
-					var entity = result.Select(st => st.Object);
+					var objectIds = result.Select(st => st.Object);
 
-					mult = 0;
-					foreach (var id in entity) {
+					deletedCount = 0;
+					foreach (var id in objectIds) {
 						DataServer.Instance.InstanceEditor.DeleteSystem(this.command.n3Connection, id);
 
-						mult++;
+						deletedCount++;
 					}
 				}
 
-				return (mult == 0 ? 1 : mult);
+				return (deletedCount == 0 ? 1 : deletedCount);
 			}
 		}
 

@@ -163,9 +163,9 @@ namespace Calbetro.Platform.Entity
 		{
 			public static string GetLocalizedValue(N3Reader reader, QName qname)
 			{
-				var cmd = (N3Connection)reader.command.Connection;
+				var connection = (N3Connection)reader.command.Connection;
 
-				var literal = InstanceEditor.GetFactWithContext(cmd.Model, cmd.ContextStatements, qname,
+				var literal = InstanceEditor.GetFactWithContext(connection.Model, connection.ContextStatements, qname,
 						Calbetro.Logics.Ontology.Serializer.Names.LocalizedValue);
 				if (literal.IsLiteral<string>())
 				{

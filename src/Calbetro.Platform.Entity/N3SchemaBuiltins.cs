@@ -44,9 +44,9 @@ namespace Calbetro.Platform.Entity
                 string s = id.GetValue<string>();
                 if (s != null)
                 {
-                    string[] ss = s.Split('/');
+                    string[] parts = s.Split('/');
                     return
-                        ss.Select(p => p.StartsWith("*") ? Literals.ResolveLiteral(p.Substring(1)) : p.ToQName())
+                        parts.Select(p => p.StartsWith("*") ? Literals.ResolveLiteral(p.Substring(1)) : p.ToQName())
                             .ToArray();
                 }
             }
@@ -103,11 +103,11 @@ namespace Calbetro.Platform.Entity
             return true;
         }
 
-        public static QName GetTableId(string clsid)
+        public static QName GetTableId(string tableId)
         {
-            clsid = UnescapeId(clsid);
+            tableId = UnescapeId(tableId);
 
-            return clsid.ToQName();
+            return tableId.ToQName();
         }
 
         private static QName GetPropertyType(QName propertyType)
@@ -174,9 +174,9 @@ namespace Calbetro.Platform.Entity
             Literal fileEncoding = Literals.ResolveLiteral("UTF8");
             Literal fileCompressed = Literals.False;
             Literal referenceProperty = (Literal)Literals.Null;
-            QName typeName = null;
+            QName columnName = null;
             Literal nullable = Literals.True;
-            QName reference = null;
+            QName columnType = null;
             Literal unique = Literals.False;
             Literal identity = Literals.False;
 
@@ -186,10 +186,10 @@ namespace Calbetro.Platform.Entity
             QName dbPropertyType = null;
             if (IsMultivalueTable(table))
             {
-                QName mvTable;
+                QName ownerTable;
                 QName mvProperty;
                 bool ordered;
-                GetMultivalueTable(table, out mvTable, out mvProperty, out ordered);
+                GetMultivalueTable(table, out ownerTable, out mvProperty, out ordered);
 
                 nullable = Literals.False;
                 maxOccurs = Literals.ResolveLiteral(65535);
@@ -206,36 +206,36 @@ namespace Calbetro.Platform.Entity
             if (property.Equals(Names.Common.Id))
             {
                 nullable = Literals.False;
-                typeName = Literals.ResolveLiteral("id");
+                columnName = Literals.ResolveLiteral("id");
                 if (model.HasFact(table, CounterManager.Names.CounterId, Literals.True))
                 {
                     unique = Literals.True;
                     identity = Literals.True;
                 }
-                reference = Literals.ResolveLiteral("qname");
+                columnType = Literals.ResolveLiteral("qname");
                 maxOccurs = Literals.ResolveLiteral(65535);
             }
             else if (property.Equals(N3Builtins.ClassPredicate))
             {
                 nullable = Literals.False;
-                typeName = Literals.ResolveLiteral(N3Builtins.ClassPredicate.ToClientString());
-                reference = Literals.ResolveLiteral("qname");
+                columnName = Literals.ResolveLiteral(N3Builtins.ClassPredicate.ToClientString());
+                columnType = Literals.ResolveLiteral("qname");
                 maxOccurs = Literals.ResolveLiteral(65535);
                 nullable = Literals.True;
             }
             else
             {
-                typeName = Literals.ResolveLiteral(property.ToClientString());
+                columnName = Literals.ResolveLiteral(property.ToClientString());
 
                 if (N3SchemaHelpers.IsPrimitiveType(dbPropertyType))
                 {
-                    reference = Literals.ResolveLiteral(dbPropertyType.LocalName.ToLowerInvariant());
+                    columnType = Literals.ResolveLiteral(dbPropertyType.LocalName.ToLowerInvariant());
                     if (dbPropertyType.Equals(N3.Xsd.String))
                         maxOccurs = Literals.ResolveLiteral(65535);
                 }
                 else
                 {
-                    reference = Literals.ResolveLiteral("qname");
+                    columnType = Literals.ResolveLiteral("qname");
                     maxOccurs = Literals.ResolveLiteral(65535);
                 }
 
@@ -248,10 +248,10 @@ namespace Calbetro.Platform.Entity
             Tuple token =
                 ComplexLiteralManager.CreateLiteral(propertyId,
                              tableId,
-                             typeName,
+                             columnName,
                              columnCollation,
                              nullable,
-                             reference,
+                             columnType,
                              maxOccurs,
                              length,
                              precision,
@@ -374,18 +374,18 @@ namespace Calbetro.Platform.Entity
             {
                 propertyType = GetPropertyType(model.GetFact(property, Names.Common.PropertyType));
             }
-            QName foreignTypeId = MakeId(propertyType, Names.Common.Id);
+            QName toColumnId = MakeId(propertyType, Names.Common.Id);
 
             Literal order = Literals.ResolveLiteral(0);
-            QName referencingColumns = MakeId(table, property);
-            QName referencedColumns = MakeId(table, property, order);
+            QName fromColumnId = MakeId(table, property);
+            QName foreignKeyId = MakeId(table, property, order);
 
             Tuple token =
-                ComplexLiteralManager.CreateLiteral(referencedColumns,
+                ComplexLiteralManager.CreateLiteral(foreignKeyId,
                              order,
                              constraintId,
-                             referencingColumns,
-                             foreignTypeId);
+                             fromColumnId,
+                             toColumnId);
             return token;
         }
 
@@ -526,10 +526,10 @@ namespace Calbetro.Platform.Entity
             List<Tuple<QName, QName>> properties = new List<Tuple<QName, QName>>();
             if (IsMultivalueTable(table))
             {
-                QName mvTable;
+                QName ownerTable;
                 QName mvProperty;
                 bool ordered;
-                GetMultivalueTable(table, out mvTable, out mvProperty, out ordered);
+                GetMultivalueTable(table, out ownerTable, out mvProperty, out ordered);
 
                 QName mvClassType = model.GetFact(mvProperty, Names.Common.PropertyType);
 
@@ -538,14 +538,14 @@ namespace Calbetro.Platform.Entity
                         ? Names.Common.ObjectClass
                         : GetPropertyType(mvClassType));
 
-                if (mvTable.Equals(mvPropertyType))
+                if (ownerTable.Equals(mvPropertyType))
                 {
                     properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(mvPropertyType, 1)));
-                    properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(mvTable, 0)));
+                    properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(ownerTable, 0)));
                 }
                 else
                 {
-                    properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(mvTable, 0)));
+                    properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(ownerTable, 0)));
                     properties.Add(new Tuple<QName, QName>(table, MakePropertyTypeForMultivalueProperty(mvPropertyType, 0)));
                 }
             }
@@ -559,16 +559,16 @@ namespace Calbetro.Platform.Entity
                 IEnumerable<QName> tables = GetTablesHierarchy(model, table);
                 foreach (QName tbl in tables)
                 {
-                    IEnumerable<QName> classes = model.GetFacts(tbl, Names.Common.Property);
-                    foreach (QName cls in classes)
+                    IEnumerable<QName> declaredProperties = model.GetFacts(tbl, Names.Common.Property);
+                    foreach (QName property in declaredProperties)
                     {
-                        if (!cls.Equals(Names.Common.Id) && !cls.Equals(N3Builtins.ClassPredicate) &&
-                            !model.HasFact(cls, Names.Common.PropertyAttributes, Names.Common.MultiValue))
+                        if (!property.Equals(Names.Common.Id) && !property.Equals(N3Builtins.ClassPredicate) &&
+                            !model.HasFact(property, Names.Common.PropertyAttributes, Names.Common.MultiValue))
                         {
-                            if (!processed.Contains(cls))
+                            if (!processed.Contains(property))
                             {
-                                processed.Add(cls);
-                                properties.Add(new Tuple<QName, QName>(table, cls));
+                                processed.Add(property);
+                                properties.Add(new Tuple<QName, QName>(table, property));
                             }
                         }
                     }

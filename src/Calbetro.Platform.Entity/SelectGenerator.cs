@@ -669,8 +669,8 @@ namespace Calbetro.Platform.Entity
             var leftInput = VisitBinding(left.Input);
             var rightInput = VisitBinding(right.Input);
 
-            var distinctLeftSource = leftArg.Arguments.Select(a => Visit(a)).ToArray();
-            var distinctRightSource = rightArg.Arguments.Select(a => Visit(a)).ToArray();
+            var leftValues = leftArg.Arguments.Select(a => Visit(a)).ToArray();
+            var rightValues = rightArg.Arguments.Select(a => Visit(a)).ToArray();
             var outVar = NewVariable();
             var leftOutput = leftInput.Output.OutputVar;
             var rightOutput = rightInput.Output.OutputVar;
@@ -685,8 +685,8 @@ namespace Calbetro.Platform.Entity
             {
                 var leftExp = leftArg.Arguments[i];
                 var rightExp = rightArg.Arguments[i];
-                var left2 = distinctLeftSource[i];
-                var right2 = distinctRightSource[i];
+                var left2 = leftValues[i];
+                var right2 = rightValues[i];
                 var isLeftNullable = left2.Output.OutputVar != null && left2.Output.OutputVar.IsLiteral();
                 var isRightNullable = right2.Output.OutputVar != null && right2.Output.OutputVar.IsLiteral();
 
@@ -812,7 +812,7 @@ namespace Calbetro.Platform.Entity
             var sortInput = BindResult(input, sortOutputs);
             var sortSource = ComplexLiteralManager.CreateLiteral(
                     ComplexLiteralManager.CreateFormula(sortInput.Statements, null, null), sortInput.Output.OutputVar);
-            var rest = new Statement(sortSource, Calbetro.Logics.Names.N3.Assert.Sequence, newVar);
+            var sequence = new Statement(sortSource, Calbetro.Logics.Names.N3.Assert.Sequence, newVar);
             var outVariable = NewVariable();
 	        var sortPolicyLiteral = ComplexLiteralManager.CreateLiteral(ComplexLiteralManager.CreateLiteral(sortInputs), newVar);
 			var sortPolicy = new Statement(sortPolicyLiteral, N3Builtins.SortByPredicate, outVariable);
@@ -823,11 +823,11 @@ namespace Calbetro.Platform.Entity
             var properties = outputs != null
                 ? outputs.Select(pm => NewVariable()).ToArray()
                 : new[] { sortVariable };
-            var propertyMapping = outputs != null ? properties : null;
+            var outputMapping = outputs != null ? properties : null;
 
             var bindProperties = new Statement(sortOutput, Calbetro.Logics.Names.N3.Lambda.Bind, ComplexLiteralManager.CreateLiteral(properties));
-            var statements = new List<Statement>(new[] { rest, sortPolicy, listMember, bindProperties });
-            var outView = BuildOutputDescription(expression.ResultType.EdmType, sortVariable, propertyMapping);
+            var statements = new List<Statement>(new[] { sequence, sortPolicy, listMember, bindProperties });
+            var outView = BuildOutputDescription(expression.ResultType.EdmType, sortVariable, outputMapping);
             return BuildExpResult(statements, outView);
         }
 
@@ -945,9 +945,9 @@ namespace Calbetro.Platform.Entity
 	                {
 		                if (ov.IsVariable())
 		                {
-			                var notEquals = new Statement(Null, Calbetro.Logics.Names.N3.Lambda.Bind, ov);
-							if (!rightOuters.Contains(notEquals))
-				                rightOuters.Add(notEquals);
+			                var nullBinding = new Statement(Null, Calbetro.Logics.Names.N3.Lambda.Bind, ov);
+							if (!rightOuters.Contains(nullBinding))
+				                rightOuters.Add(nullBinding);
 			                nullableProjections.Add(ov);
 		                }
 	                }
@@ -1227,28 +1227,28 @@ namespace Calbetro.Platform.Entity
 
             var actualVar = name ?? NewVariable();
             var repl = new ReplaceContextVisitor(source.Output.OutputVar, actualVar);
-            var varHash = new Dictionary<string, OutputDescription>();
+            var newVariableTypes = new Dictionary<string, OutputDescription>();
             foreach (var pair in variableTypes)
             {
-                varHash[pair.Key] = pair.Value.Replace(source.Output.OutputVar, actualVar);
+                newVariableTypes[pair.Key] = pair.Value.Replace(source.Output.OutputVar, actualVar);
             }
-            variableTypes = varHash;
+            variableTypes = newVariableTypes;
             return BuildExpResult(repl.Translate(source.Statements), source.Output.Replace(source.Output.OutputVar, actualVar));
         }
 
-        private N3Expression BindResult(N3Expression source, IEnumerable<QName> sortOutputs)
+        private N3Expression BindResult(N3Expression source, IEnumerable<QName> outputs)
         {
-            var sortVariable = NewVariable();
-            if (sortOutputs == null)
+            var resultVar = NewVariable();
+            if (outputs == null)
             {
-                sortOutputs = source.Output.Properties.Select(p => p.VariableName);
+                outputs = source.Output.Properties.Select(p => p.VariableName);
             }
-            var rest = new Statement(ComplexLiteralManager.CreateLiteral(sortOutputs), Calbetro.Logics.Names.N3.Lambda.Bind, sortVariable);
+            var bind = new Statement(ComplexLiteralManager.CreateLiteral(outputs), Calbetro.Logics.Names.N3.Lambda.Bind, resultVar);
             return Conjunction(new OutputDescription()
             {
-                OutputVar = sortVariable,
+                OutputVar = resultVar,
                 Properties = source.Output.Properties
-            }, source, rest);
+            }, source, bind);
         }
 
         internal N3Expression Conjunction(params N3Expression[] parts)
@@ -1358,8 +1358,8 @@ namespace Calbetro.Platform.Entity
             if (!val.IsConstant() || val.Statements.Any() || !val.Output.OutputVar.IsLiteral<string>())
                 throw new NotSupportedException();
 
-            var utc = val.Output.OutputVar.GetValue<string>();
-            return BuildConstant(System.Xml.XmlConvert.ToTimeSpan(utc));
+            var duration = val.Output.OutputVar.GetValue<string>();
+            return BuildConstant(System.Xml.XmlConvert.ToTimeSpan(duration));
         }
 
         public N3Expression ToList(N3Expression[] values)
@@ -1451,8 +1451,8 @@ namespace Calbetro.Platform.Entity
             var listVar = NewVariable();
             var listOp = new Statement(ComplexLiteralManager.CreateLiteral(new QName[] { list, input }), Calbetro.Logics.Names.N3.Assert.Sequence, listVar);
             var result = NewVariable();
-            var sumOp = new Statement(listVar, predicate, result);
-            return BuildExpResult(new List<Statement>() { listOp, sumOp }, result);
+            var aggregateOp = new Statement(listVar, predicate, result);
+            return BuildExpResult(new List<Statement>() { listOp, aggregateOp }, result);
         }
 
         public N3Expression Skip(N3Expression val, N3Expression count)
@@ -1606,17 +1606,17 @@ namespace Calbetro.Platform.Entity
                 }
             }
 
-            QName subject = null;
+            QName bounds = null;
             if (end2 != null)
             {
-                subject = ComplexLiteralManager.CreateLiteral(new[] { begin2, end2 });
+                bounds = ComplexLiteralManager.CreateLiteral(new[] { begin2, end2 });
             }
             else
             {
-                subject = ComplexLiteralManager.CreateLiteral(new[] { begin2 });
+                bounds = ComplexLiteralManager.CreateLiteral(new[] { begin2 });
             }
 
-            newStatements.Add(new Statement(src, Calbetro.Logics.Names.N3.Assert.Range, subject));
+            newStatements.Add(new Statement(src, Calbetro.Logics.Names.N3.Assert.Range, bounds));
 
             return BuildExpResult(newStatements, val.Output); 
         }
@@ -1731,7 +1731,7 @@ namespace Calbetro.Platform.Entity
             var pos = 0;
             foreach (var parameter in function.Parameters)
             {
-                // 1. Если параметр не простой
+                // Если параметр не простой
                 var next = pos + 1;
                 if (parameter.List)
                 {
@@ -1883,31 +1883,31 @@ namespace Calbetro.Platform.Entity
 
         private N3Expression CheckInternalFunction(string id, List<N3Expression> args)
         {
-            BinaryFunctor binaryPredicate = null;
-            binaryInternals.TryGetValue(id.ToUpper(), out binaryPredicate);
-            if (binaryPredicate != null)
+            BinaryFunctor binaryFunctor = null;
+            binaryInternals.TryGetValue(id.ToUpper(), out binaryFunctor);
+            if (binaryFunctor != null)
             {
-                return binaryPredicate(args[0], args.Count > 1 ? args[1] : null);
+                return binaryFunctor(args[0], args.Count > 1 ? args[1] : null);
             }
 
-            UnaryFunctor unaryPredicate = null;
-            unaryInternals.TryGetValue(id.ToUpper(), out unaryPredicate);
-            if (unaryPredicate != null)
+            UnaryFunctor unaryFunctor = null;
+            unaryInternals.TryGetValue(id.ToUpper(), out unaryFunctor);
+            if (unaryFunctor != null)
             {
-                return unaryPredicate(args[0]);
+                return unaryFunctor(args[0]);
             }
 
-            Functor func = null;
-            internals.TryGetValue(id.ToUpper(), out func);
-            if (func != null)
+            Functor functor = null;
+            internals.TryGetValue(id.ToUpper(), out functor);
+            if (functor != null)
             {
-                return func(args.ToArray());
+                return functor(args.ToArray());
             }
 
             return null;
         }
 
-        private OutputDescription BuildOutputDescription(EdmType type, QName outVar, QName[] propertyMapping)
+        private OutputDescription BuildOutputDescription(EdmType type, QName outVar, QName[] propertyVars)
         {
             var collectionType = type as CollectionType;
             ICollection<EdmProperty> properties = null;
@@ -1936,19 +1936,19 @@ namespace Calbetro.Platform.Entity
             var output = new OutputDescription();
             output.OutputVar = outVar;
             var parameters = new List<ParameterDescription>();
-            if (properties != null && propertyMapping != null)
+            if (properties != null && propertyVars != null)
             {
                 for (var i = 0; i < properties.Count; i++)
                 {
                     var property = properties.ElementAt(i);
                     var propertyType = BuildType(property.TypeUsage.EdmType);
-                    parameters.Add(new ParameterDescription(property.Name, propertyType, i, propertyMapping[i]));
+                    parameters.Add(new ParameterDescription(property.Name, propertyType, i, propertyVars[i]));
                 }
             }
 
-            if (propertyMapping != null)
+            if (propertyVars != null)
             {
-                typeMapping[outVar] = propertyMapping;
+                typeMapping[outVar] = propertyVars;
             }
 
             output.Properties = parameters.ToArray();

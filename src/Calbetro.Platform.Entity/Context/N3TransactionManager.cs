@@ -18,7 +18,7 @@ namespace Calbetro.Platform.Entity
 			}
 
 			public Transaction MsTransaction { get; set; }
-			public N3PromotableTransaction MsTransactionStep { get; set; }
+			public N3PromotableTransaction PromotableTransaction { get; set; }
 			public N3SimpleTransaction SimpleTransaction { get; set; }
 		}
 
@@ -50,11 +50,11 @@ namespace Calbetro.Platform.Entity
 						throw new NotSupportedException("Same model cannot participate in two separate transactions");
 					}
 				}
-				if (transactionInfo.MsTransactionStep == null)
+				if (transactionInfo.PromotableTransaction == null)
 				{
 					transactionInfo.MsTransaction = msTransaction;
-					transactionInfo.MsTransactionStep = new N3PromotableTransaction(connection, transactionInfo);
-					if (!msTransaction.EnlistPromotableSinglePhase(transactionInfo.MsTransactionStep))
+					transactionInfo.PromotableTransaction = new N3PromotableTransaction(connection, transactionInfo);
+					if (!msTransaction.EnlistPromotableSinglePhase(transactionInfo.PromotableTransaction))
 					{
 						transactionsByMsTransaction.Remove(msTransaction);
 						throw new NotSupportedException("Distributed transactions are not supported");
