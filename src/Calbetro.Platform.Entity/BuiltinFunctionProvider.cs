@@ -298,8 +298,8 @@ namespace Calbetro.Platform.Entity
 
 		public Function GetFunction(string name)
 		{
-			if(name.StartsWith("Calbetro."))
-				name = name.Substring("Calbetro".Length + 1);
+			if(name.StartsWith(Names.FunctionNamespace + "."))
+				name = name.Substring(Names.FunctionNamespace.Length + 1);
 
 			int index = functions.BinarySearch(new Function {Name = name}, functionComparer);
 

@@ -153,31 +153,26 @@ namespace Calbetro.Platform.Entity
         {
             var edmType = multiplicity == RelationshipMultiplicity.Many ? type.GetCollectionType() : (EdmType)type;
             var typeUsage = TypeUsage.CreateDefaultTypeUsage(edmType);
-            var navigationProperty = Activator.CreateInstance(
+            return Activator.CreateInstance(
                 typeof(NavigationProperty),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, typeUsage }, null) as EdmMember;
-
-            return navigationProperty;
         }
 
         private EdmProperty CreateClrProperty(EntityType entityType, EdmType propertyType, string name, bool nullable)
         {
             var edmTypeUsage = CreatePropertyTypeUsage(propertyType, nullable);
-            var clrProperty = Activator.CreateInstance(
+            return Activator.CreateInstance(
                 typeof(EdmProperty),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, edmTypeUsage }, null) as EdmProperty;
-
-            return clrProperty;
         }
 
         private EdmProperty CreatePrimitiveProperty(EdmType propertyType, string name, bool nullable)
         {
             var edmTypeUsage = CreatePropertyTypeUsage(propertyType, nullable);
 
-            var clrProperty = Activator.CreateInstance(
+            return Activator.CreateInstance(
                 typeof(EdmProperty),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, edmTypeUsage }, null) as EdmProperty;
-            return clrProperty;
         }
 
         private EdmProperty CreateStorageProperty(string name, string propertyTypeName, bool nullable)
@@ -185,10 +180,9 @@ namespace Calbetro.Platform.Entity
             var propertyType = workspace.GetType(propertyTypeName, "Calbetro", DataSpace.SSpace);
             var edmTypeUsage = CreatePropertyTypeUsage(propertyType, nullable);
 
-            var storageProperty = Activator.CreateInstance(
+            return Activator.CreateInstance(
                 typeof(EdmProperty),
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, edmTypeUsage }, null) as EdmProperty;
-            return storageProperty;
         }
 
         private static TypeUsage CreatePropertyTypeUsage(EdmType propertyType, bool nullable)
@@ -203,8 +197,7 @@ namespace Calbetro.Platform.Entity
 
             var edmTypeUsageCreateMethodInfo = typeof(TypeUsage)
                 .GetMethod("Create", BindingFlags.NonPublic | BindingFlags.Static, null, new Type[] { typeof(EdmType), typeof(IEnumerable<Facet>) }, null);
-            var edmTypeUsage = edmTypeUsageCreateMethodInfo.Invoke(null, new object[] { propertyType, facets }) as TypeUsage;
-            return edmTypeUsage;
+            return edmTypeUsageCreateMethodInfo.Invoke(null, new object[] { propertyType, facets }) as TypeUsage;
         }
 
         private void UpdateNavigationPropertyAssociation(EdmMember navigationProperty, AssociationType association)
@@ -481,9 +474,7 @@ namespace Calbetro.Platform.Entity
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { name, ns, dataSpace, keyMembers, members }, null) as EntityType;
             AddToMetadataCollection(space, type);
 
-            var set = CreateEntitySet(space, type);
-            
-            return set;
+            return CreateEntitySet(space, type);
         }
 
         private EntitySet CreateEntitySet(ItemCollection itemCollection, EntityType entityType, string setName = null)
@@ -529,9 +520,7 @@ namespace Calbetro.Platform.Entity
                 entityTypeType,
                 BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { tableName, ns, DataSpace.SSpace, keyMembers, members }, null) as EntityType;
             AddToMetadataCollection(space, type);
-            var set = CreateEntitySet(space, type, tableName);
-
-            return set;
+            return CreateEntitySet(space, type, tableName);
         }
 
         private void CreateAndAddTypeMapping(string name, EntityType mapFrom, EntitySet mapTo)

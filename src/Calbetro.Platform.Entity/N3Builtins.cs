@@ -155,9 +155,7 @@ namespace Calbetro.Platform.Entity
           input = input.Distinct();
         }
 
-        var t = typeof(Aggregates);
-        var mn = groupAlgorithm.Function.ToUpper();
-        var method = t.GetMethod(mn, BindingFlags.Public | BindingFlags.Static);
+        var method = typeof(Aggregates).GetMethod(groupAlgorithm.Function.ToUpper(), BindingFlags.Public | BindingFlags.Static);
         if (method == null)
         {
           throw new NotSupportedException("Aggregate function " + groupAlgorithm.Function + " is not supported");
@@ -463,8 +461,7 @@ namespace Calbetro.Platform.Entity
         .Replace(right, ch => @"\" + ch)
         .Replace('_', '.')
         .Replace("%", ".*");
-      var isLike = new Regex("\\A" + escaped + "\\z", RegexOptions.Singleline).IsMatch(left);
-      return isLike;
+      return new Regex("\\A" + escaped + "\\z", RegexOptions.Singleline).IsMatch(left);
     }
 
     [Builtin("http://calbetro.com/ontology/entity#indexOf")]

@@ -198,12 +198,9 @@ namespace Calbetro.Platform.Entity {
 				parameters.Select(p => p.BaseName)
 					.ToArray();
 
-			var result = queryResult;
-			var formula = ComplexLiteralManager.CreateLiteral(new Statement(head, result, outputVar));
-			var query = new Statement(ComplexLiteralManager.CreateLiteral(body), Logics.NTriples.N3.Implies, formula)
+			var formula = ComplexLiteralManager.CreateLiteral(new Statement(head, queryResult, outputVar));
+			return new Statement(ComplexLiteralManager.CreateLiteral(body), Logics.NTriples.N3.Implies, formula)
 				.MakeContextableQuery(parameterNames);
-
-			return query;
 		}
 
 		/// <summary>

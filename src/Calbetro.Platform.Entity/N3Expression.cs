@@ -95,10 +95,10 @@ namespace Calbetro.Platform.Entity
                             for (var i = 0; i < pars.Length; i++)
                             {
                                 paramList.Add(new ParameterDescription(
-                                    ((QName) pars[i]).AsList()[0].LocalName,
-                                    ((QName) pars[i]).AsList()[1],
+                                    pars[i].AsList()[0].LocalName,
+                                    pars[i].AsList()[1],
                                     i,
-                                    ((QName) pars[i]).AsList()[0]
+                                    pars[i].AsList()[0]
                                     ));
                             }
                             output.Properties = paramList.ToArray();

@@ -502,8 +502,7 @@ namespace Calbetro.Platform.Entity
             contextVars.Push(new HashSet<QName>(inputs));
             enclosingVars.Push(new HashSet<QName>(inputs));
 
-            var statements = VisitStatements(source).ToList();
-            return statements;
+            return VisitStatements(source).ToList();
         }
 
         List<Statement> Replace(List<Statement> statements, QName source, QName target)

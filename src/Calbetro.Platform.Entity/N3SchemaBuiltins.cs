@@ -245,7 +245,7 @@ namespace Calbetro.Platform.Entity
                 }
             }
 
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(propertyId,
                              tableId,
                              columnName,
@@ -266,7 +266,6 @@ namespace Calbetro.Platform.Entity
                              unique,
                              identity,
                              referenceProperty);
-            return token;
         }
 
         private static QName BuildClassInfo(Matcher model, QName table)
@@ -278,12 +277,11 @@ namespace Calbetro.Platform.Entity
 
             QName tableId = MakeTableId(table);
 
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(tableId,
                              name,
                              storage,
                              fulltextOption);
-            return token;
         }
         
         private static QName BuildConstraintInfo(Matcher model, QName table, QName property)
@@ -305,14 +303,13 @@ namespace Calbetro.Platform.Entity
             QName name = constraintId;
 
             QName tableId = MakeTableId(table);
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(constraintId,
                              tableId,
                              name,
                              checkClause,
                              reference,
                              constraintType);
-            return token;
         }
         
         private static QName BuildConstraintColumnInfo(Matcher model, QName table, QName property, QName constraintType)
@@ -341,30 +338,26 @@ namespace Calbetro.Platform.Entity
 
             QName columnId = MakeId(table, property);
 
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(constraintId,
                              columnId);
-            return token;
         }
 
         private static QName BuildFKConstraint(Matcher model, QName table, QName property)
         {
-            QName type = ForeignKey;
-            QName constraintId = MakeId(table, property, type);
+            QName constraintId = MakeId(table, property, ForeignKey);
             Literal deleteAction = Literals.ResolveLiteral("UPDATE");
             Literal updateAction = Literals.ResolveLiteral("UPDATE");
 
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(constraintId,
                              deleteAction,
                              updateAction);
-            return token;
         }
 
         private static QName BuildForeignKey(Matcher model, QName table, QName property)
         {
-            QName type = ForeignKey;
-            QName constraintId = MakeId(table, property, type);
+            QName constraintId = MakeId(table, property, ForeignKey);
             QName propertyType;
             if (IsMultivalueTable(table))
             {
@@ -380,13 +373,12 @@ namespace Calbetro.Platform.Entity
             QName fromColumnId = MakeId(table, property);
             QName foreignKeyId = MakeId(table, property, order);
 
-            Tuple token =
+            return
                 ComplexLiteralManager.CreateLiteral(foreignKeyId,
                              order,
                              constraintId,
                              fromColumnId,
                              toColumnId);
-            return token;
         }
 
         private static bool IsHiddenTable(QName type)

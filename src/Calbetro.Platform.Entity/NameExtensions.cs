@@ -139,7 +139,7 @@ namespace Calbetro.Platform.Entity
 
         internal static QName CreateTransactionName(this Model model)
         {
-            var transactionName = "Transaction" + Convert.ChangeType(Interlocked.Increment(ref transactionId), typeof (string));
+            var transactionName = "Transaction" + Interlocked.Increment(ref transactionId);
             return model.Name.CreateName(transactionName);
         }
 

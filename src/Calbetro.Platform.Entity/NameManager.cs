@@ -162,14 +162,12 @@ namespace Calbetro.Platform.Entity
 
         public QName CreateName(string domain, string value)
         {
-            var realDomain = CreateUserDomain(domain);
-            return realDomain.CreateName(value);
+            return CreateUserDomain(domain).CreateName(value);
         }
 
         public QName CreateName(string value)
         {
-            var name = UserRootDomain.CreateName(value);
-            return name;
+            return UserRootDomain.CreateName(value);
         }
 
         public QName CreateIdentity(string prefix, long counter)
@@ -195,7 +193,7 @@ namespace Calbetro.Platform.Entity
             {
                 if (source.StartsWith(UserRoot.LocalName + "."))
                 {
-                    return SeparatedNameFormatter.Parse(UserRoot, source.Substring(UserRoot.LocalName.Length + 1), '.');
+                    return SeparatedNameFormatter.Parse(UserRoot, source.Substring(UserRoot.LocalName.Length + 1), separator);
                 }
                 if (source.StartsWith("cmw."))
                 {
@@ -221,17 +219,15 @@ namespace Calbetro.Platform.Entity
                         return string.Empty;
                     }
                     var result = SeparatedNameFormatter.Format(name, separator);
-                    return result.Substring(result.IndexOf('.') + 1);
+                    return result.Substring(result.IndexOf(separator) + 1);
                 }
                 if (name.Parent.Equals(Logics.Names.N3.XsdNs) || name.Parent.Parent != null && name.Parent.Parent.Equals(Logics.Names.N3.XsdNs))
                 {
-                    var result = @"xsd." + name.LocalName;
-                    return result;
+                    return @"xsd." + name.LocalName;
                 }
                 if (IsChildOfOrEquals(name, Logics.Names.Root))
                 {
-                    var result = @"cmw." + SeparatedNameFormatter.Format(name, '.');
-                    return result;
+                    return @"cmw." + SeparatedNameFormatter.Format(name, separator);
                 }
                 throw new NotSupportedException();
             }

@@ -138,8 +138,7 @@ namespace Calbetro.Platform.Entity
 			        throw new ArgumentException();
 		        }
 
-		        var element = binds[index];
-		        return element;
+		        return binds[index];
 	        }
 
 	        var name = ResolvePropertyName(property.DeclaringType, property.Name);
@@ -845,7 +844,6 @@ namespace Calbetro.Platform.Entity
 
         public override N3Expression Visit(DbProjectExpression expression)
         {
-            N3Expression result = null;
             var source = VisitBinding(expression.Input);
             var newInstance = expression.Projection as DbNewInstanceExpression;
             N3Expression projection = null;
@@ -858,8 +856,7 @@ namespace Calbetro.Platform.Entity
                 projection = Visit(expression.Projection);
             }
 
-            result = Conjunction(projection.Output, source, projection);
-            return result;
+            return Conjunction(projection.Output, source, projection);
         }
 
         public override N3Expression Visit(DbNewInstanceExpression expression)
@@ -982,8 +979,7 @@ namespace Calbetro.Platform.Entity
                 throw new NotSupportedException();
             }
 	        var outVar = NewVariable();
-	        QName[] outVars = null;
-        	outVars = new[] { left.Output.OutputVar, right.Output.OutputVar };
+	        var outVars = new[] { left.Output.OutputVar, right.Output.OutputVar };
             return BuildExpResult(join.Statements, BuildOutputDescription(resultType, outVar, outVars));
         }
 
@@ -999,7 +995,7 @@ namespace Calbetro.Platform.Entity
                 ((DbFunctionAggregate)expression.Aggregates[0]).Function.FullName == "Edm.Count")
             {
                 var count = Count(input);
-                var output = BuildOutputDescription((CollectionType)expression.ResultType.EdmType,
+                var output = BuildOutputDescription(collectionType,
                     count.Output.OutputVar, new[] { count.Output.OutputVar });
                 return BuildExpResult(count.Statements, output);
             }
@@ -1182,8 +1178,7 @@ namespace Calbetro.Platform.Entity
 
         public N3Expression And(params N3Expression[] args)
         {
-            var result = args.Aggregate((left, right) => Conjunction(left, right));
-            return result;
+            return args.Aggregate((left, right) => Conjunction(left, right));
         }
 
         private N3Expression BindNew(N3Expression source, QName name = null)
@@ -1637,8 +1632,7 @@ namespace Calbetro.Platform.Entity
                 return Not(right);
             }
 
-            var diff = BuildConditional(left, right, N3.EqualTo);
-            return diff;
+            return BuildConditional(left, right, N3.EqualTo);
         }
 
         public N3Expression TestNotEquals(N3Expression left, N3Expression right)
