@@ -16,12 +16,12 @@ namespace Calbetro.Platform.Entity {
 		private static readonly Logics.QName queryResult = Logics.QNameExtensions.CreateConstant(Logics.Names.Root, "queryResult");
 
 		/// <summary>
-		/// The _entity parameter name
+		/// The name that the parameters of an entity key start with
 		/// </summary>
 		private const string EntityParameterName = "EntityKeyValue";
 
 		/// <summary>
-		/// The _entity target parameter name
+		/// The name that the parameters of an entity target start with
 		/// </summary>
 		private const string EntityTargetParameterName = "target";
 

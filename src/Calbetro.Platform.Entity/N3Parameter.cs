@@ -51,8 +51,8 @@ namespace Calbetro.Platform.Entity
                 return;
             }
 
-            var vType = Type.GetTypeCode(paramValue.GetType());
-            switch (vType)
+            var typeCode = Type.GetTypeCode(paramValue.GetType());
+            switch (typeCode)
             {
                 case TypeCode.SByte:
                     DbType = DbType.SByte;
